@@ -31,6 +31,7 @@ using FundamentalLib;
 using static Medulla.Types.IOObjectWebUtility;
 using static FundamentalLib.Zalsazo;
 using CycleGUI;
+using CycleGUI.API;
 using static CycleGUI.PanelBuilder;
 
 namespace LidarController
@@ -268,11 +269,11 @@ namespace LidarController
         /// <summary>
         /// Compresses and writes the already serialized frame on a thread-pool task so Output does
         /// not wait for the disk; fname cap, frame 12 and scanC 5 give
-        /// cap\Lidar-000012(5).lidarzip.
+        /// cap/Lidar-000012(5).lidarzip.
         /// </summary>
         public void CaptureToFile(byte[] bytes)
         {
-            string fn = String.Format("{0}\\Lidar-{1:D6}({2}).lidarzip", fname, frame, scanC);
+            string fn = String.Format("{0}/Lidar-{1:D6}({2}).lidarzip", fname, frame, scanC);
             Task.Run(() => { File.WriteAllBytes(fn, Zip(bytes)); });
         }
 
@@ -281,7 +282,7 @@ namespace LidarController
         /// </summary>
         private void CaptureToTxtFile(LidarPoint3D[] points, string name)
         {
-            string fn = txtfname + "\\" + name + ".txt";
+            string fn = txtfname + "/" + name + ".txt";
             Task.Run(() =>
             {
                 // The whole file is built in memory and written at once; any failure is caught and
@@ -335,7 +336,7 @@ namespace LidarController
         /// </summary>
         private void CaptureToPcdFile(LidarPoint3D[] points, string name)
         {
-            string fn = pcdfname + "\\" + name + ".pcd";
+            string fn = pcdfname + "/" + name + ".pcd";
             Task.Run(() =>
             {
                 StringBuilder sb = new StringBuilder(points.Length * 64);
@@ -1027,6 +1028,7 @@ namespace LidarController
                 lastPost = LidarOutput3D.serialize(new LidarOutput3D { points = cachedLidar, tick = scanC });
 
                 so.Post(lastPost, signalChange: false);
+                if (displaying) draw();
 
                 // tick is read as Unix milliseconds and shown in local time; PCD and TXT names
                 // become tick&HH-mm-ss.fff, so two frames with the same tick write to the same

@@ -295,7 +295,7 @@ namespace LidarController.LidarTypes
                                 maxIntensity =mi ;mi =0;
                                 output();
                                 if (capturing)
-                                    File.WriteAllLines($"{fname}\\Lidar-{frame}.lidar",cachedLidar.Select(d=>$"{d.d},{d.th},{d.intensity}"));
+                                    File.WriteAllLines($"{fname}/Lidar-{frame}.lidar",cachedLidar.Select(d=>$"{d.d},{d.th},{d.intensity}"));
                                 cloud.Clear();
                                 
                             }

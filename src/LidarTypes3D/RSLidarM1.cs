@@ -175,7 +175,7 @@ namespace LidarController.LidarTypes3D
             // Converts stopwatch ticks to milliseconds.
             processTime = (sw.ElapsedTicks - start) / ((double)Stopwatch.Frequency) * 1000.0;
             _ticStart = DateTime.Now;
-
+            Output();
         }
         public RSLidarM1(string IP)
         {
