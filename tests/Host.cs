@@ -1,0 +1,92 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using LidarController;
+using Xunit;
+
+// Driver threads keep their sockets for the life of the process, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LidarController.Tests
+{
+    // Does the host's part (MainIOObject.init) and the device's part on 127.0.0.1.
+    static class Host
+    {
+        static readonly MainIOObject main = new MainIOObject();
+
+        public static T Init<T>(string type, params object[] args) where T : Medulla.Types.IOObject
+        {
+            var o = main.init(type, args);
+            Assert.NotNull(o);
+            var io = Assert.IsAssignableFrom<T>(o);
+            io.Name = type + "-" + Guid.NewGuid().ToString("N");
+            return io;
+        }
+
+        public static void WaitFor(Func<bool> ok, int ms = 15000)
+        {
+            var end = DateTime.Now.AddMilliseconds(ms);
+            while (!ok() && DateTime.Now < end) Thread.Sleep(20);
+            Assert.True(ok());
+        }
+
+        public static string TempDir()
+        {
+            var d = Path.Combine(Path.GetTempPath(), "lidar-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
+        public static int FreeUdpPort()
+        {
+            using var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            return ((IPEndPoint)u.Client.LocalEndPoint).Port;
+        }
+
+        public static void Send(int port, byte[] data, int fromPort = 0)
+        {
+            using var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, fromPort));
+            u.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, port));
+        }
+
+        // Plays a UDP device: sends packet(0), packet(1), ... every few ms until ok() holds.
+        public static void Stream(int port, Func<int, byte[]> packet, Func<bool> ok, int fromPort = 0, int ms = 15000)
+        {
+            using var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, fromPort));
+            var end = DateTime.Now.AddMilliseconds(ms);
+            for (int n = 0; !ok() && DateTime.Now < end; n++)
+            {
+                var b = packet(n);
+                u.Send(b, b.Length, new IPEndPoint(IPAddress.Loopback, port));
+                Thread.Sleep(2);
+            }
+            Assert.True(ok());
+        }
+
+        // Runs a TCP device on a background thread; serve gets each accepted connection's stream.
+        public static TcpListener Device(int port, Action<NetworkStream> serve)
+        {
+            var l = new TcpListener(IPAddress.Loopback, port);
+            l.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var c = l.AcceptTcpClient();
+                        new Thread(() => { try { serve(c.GetStream()); } catch { } }) { IsBackground = true }.Start();
+                    }
+                }
+                catch { }
+            }) { IsBackground = true }.Start();
+            return l;
+        }
+
+        public static void SetField(object o, string name, object value) =>
+            o.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)
+                .SetValue(o, value);
+    }
+}
