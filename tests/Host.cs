@@ -45,17 +45,17 @@ namespace LidarController.Tests
             return ((IPEndPoint)u.Client.LocalEndPoint).Port;
         }
 
-        public static void Send(int port, byte[] data, int fromPort = 0)
+        public static void Send(int port, byte[] data)
         {
-            using var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, fromPort));
+            using var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             u.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, port));
         }
 
         // Plays a UDP device: sends packet(0), packet(1), ... every few ms until ok() holds.
-        public static void Stream(int port, Func<int, byte[]> packet, Func<bool> ok, int fromPort = 0, int ms = 15000)
+        public static void Stream(int port, Func<int, byte[]> packet, Func<bool> ok)
         {
-            using var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, fromPort));
-            var end = DateTime.Now.AddMilliseconds(ms);
+            using var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            var end = DateTime.Now.AddMilliseconds(15000);
             for (int n = 0; !ok() && DateTime.Now < end; n++)
             {
                 var b = packet(n);
@@ -84,9 +84,5 @@ namespace LidarController.Tests
             }) { IsBackground = true }.Start();
             return l;
         }
-
-        public static void SetField(object o, string name, object value) =>
-            o.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)
-                .SetValue(o, value);
     }
 }

@@ -20,7 +20,7 @@ namespace LidarController.Tests
                 string.Concat(Enumerable.Repeat(" 0", 14)) + " 0 1388 " + n.ToString("X") +
                 string.Concat(Enumerable.Range(0, n).Select(i => " " + (1000 + i).ToString("X"))) + " \u0003");
 
-        static (Lidar2DIOObject lidar, Func<bool> paused) StartLms511(Func<bool> pause)
+        static Lidar2DIOObject StartLms511(Func<bool> pause)
         {
             int frameId = 1;
             var dev = Host.Device(0, s =>
@@ -35,14 +35,14 @@ namespace LidarController.Tests
                 }
             });
             var port = ((System.Net.IPEndPoint)dev.LocalEndpoint).Port;
-            return (Host.Init<Lidar2DIOObject>("LMS511", "127.0.0.1:" + port), pause);
+            return Host.Init<Lidar2DIOObject>("LMS511", "127.0.0.1:" + port);
         }
 
         [Fact]
         public void Lms511ScanIsPublishedDrawnCapturedAndReplayed()
         {
             bool pause = false;
-            var (lidar, _) = StartLms511(() => pause);
+            var lidar = StartLms511(() => pause);
             Host.WaitFor(() => lidar.getPoints() != "null");
             var pts = JsonConvert.DeserializeObject<LidarPoint2D[]>(lidar.getPoints());
             Assert.Equal(30, pts.Length);
