@@ -1,0 +1,79 @@
+using System;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using CycleGUI;
+using CycleGUI.API;
+using Xunit;
+
+namespace LidarController.Tests
+{
+    public class Output3DTests
+    {
+        static Panel PanelOf(object o, Type t) =>
+            (Panel)t.GetField(t == typeof(Lidar3DIOObject) ? "control" : "panel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+        // Mid360 packet: dot count at 5, nanosecond timestamp at 28, then 14-byte points x, y, z, reflectivity.
+        static byte[] Mid360Packet(int n)
+        {
+            var b = new byte[36 + 30 * 14];
+            BitConverter.GetBytes((ushort)30).CopyTo(b, 5);
+            BitConverter.GetBytes((ulong)(1000 + n * 10) * 1000000).CopyTo(b, 28);
+            for (int i = 0; i < 30; i++)
+            {
+                BitConverter.GetBytes(1000).CopyTo(b, 36 + i * 14);
+                BitConverter.GetBytes(i * 10).CopyTo(b, 36 + i * 14 + 4);
+                b[36 + i * 14 + 12] = 50;
+            }
+            return b;
+        }
+
+        [Fact]
+        public void Mid360FrameIsPublishedDrawnRecordedAndReplayed()
+        {
+            var lidar = Host.Init<Lidar3DIOObject>("Mid360");
+            lidar.GetType().GetMethod("Start").Invoke(lidar, new object[] { "127.0.0.1", "127.0.0.1" });
+            lidar.OpenUI(new Terminal());
+            var panel = PanelOf(lidar, typeof(Lidar3DIOObject));
+            var dirs = new[] { "Select Dir", "Select PCD Dir", "Select TXT Dir", "Select ros2bag Dir" }.ToDictionary(b => b, b =>
+            {
+                panel.Folder = Host.TempDir();
+                panel.Press(b);
+                return panel.Folder;
+            });
+            foreach (var t in new[] { "Capture to lidarzip", "save PCD", "save TXT", "Record ROS2 Bag" }) panel.Press(t);
+
+            string cap = dirs["Select Dir"];
+            Host.Stream(56301, Mid360Packet, () => Directory.GetFiles(cap).Length >= 3 && lidar.rosbagMessageCount > 0);
+            panel.Press("Record ROS2 Bag");
+
+            var points = LidarOutput3D.deserialize(lidar.get3DPoints()).points;
+            Assert.Equal(0, points.Length % 30);
+            Assert.Equal(1000f, points[0].d, 1);
+            Assert.Equal(50f, points[0].intensity);
+            Assert.Equal(Math.Atan2(10, 1000) / Math.PI * 180, points[1].azimuth, 3);
+            Assert.NotEmpty(Painter.GetPainter(lidar.Name).Dots);
+            Assert.All(Directory.GetFiles(cap), f => Assert.Matches(@"Lidar-\d{6}\(\d+\)\.lidarzip$", f));
+            System.Threading.Thread.Sleep(300); // PCD and TXT are written on pool tasks
+            Assert.StartsWith("1000 0 0 0", File.ReadAllText(Directory.GetFiles(dirs["Select TXT Dir"]).Single()));
+            Assert.Contains($"POINTS {points.Length}\nDATA ascii\n1 0 0 50 0 0\n", File.ReadAllText(Directory.GetFiles(dirs["Select PCD Dir"]).Single()));
+
+            var bag = Directory.GetDirectories(dirs["Select ros2bag Dir"]).Single();
+            using (var db = new SQLiteConnection("Data Source=" + Directory.GetFiles(bag, "*.db3").Single()))
+            {
+                db.Open();
+                using var cmd = new SQLiteCommand("SELECT COUNT(*) FROM messages WHERE topic_id = 1", db);
+                Assert.True((long)cmd.ExecuteScalar() > 0);
+            }
+            Assert.Contains("name: /lidar_points", File.ReadAllText(Path.Combine(bag, "metadata.yaml")));
+
+            var sim = Host.Init<Lidar3DIOObject>("SimulateLidar3D");
+            sim.OpenUI(new Terminal());
+            var simPanel = PanelOf(sim, sim.GetType());
+            simPanel.Folder = cap;
+            foreach (var b in new[] { "init", "next", "next" }) simPanel.Press(b);
+            Assert.Contains(Directory.GetFiles(cap), f => Lidar3DIOObject.Unzip(File.ReadAllBytes(f)).SequenceEqual(sim.get3DPoints()));
+        }
+    }
+}
