@@ -184,7 +184,7 @@ namespace LidarController.Tests
                 }
             });
             var lidar = Host.Init<Lidar2DIOObject>("Hinson2D");
-            lidar.GetType().GetMethod("Start").Invoke(lidar, new object[] { "127.0.0.1" });
+            Host.Call(lidar, "Start", "127.0.0.1");
             Host.WaitFor(() => lidar.cachedLidar != null && lidar.frame > 11);
             var p = Points(lidar);
             Assert.Equal(30, p.Length);

@@ -1,12 +1,194 @@
 using System;
 using System.Linq;
+using System.Text;
+using LidarController.LidarTypes3D;
 using Xunit;
 
 namespace LidarController.Tests
 {
-    // Each 3D driver decodes its device's packets into the frame get3DPoints serves.
+    // Each 3D driver decodes its device's packets into the frame get3DPoints serves. Rotating
+    // devices turn 36 degrees per packet sent every 10 ms of device time, so ten packets make a turn.
     public class Drivers3DTests
     {
+        static LidarPoint3D[] Points(Lidar3DIOObject l)
+        {
+            var b = l.get3DPoints();
+            return b.Length == 0 ? new LidarPoint3D[0] : LidarOutput3D.deserialize(b).points;
+        }
+
+        static void AssertPoint(LidarPoint3D p, float d, float altitude, float azimuth, float intensity)
+        {
+            Assert.Equal(d, p.d);
+            Assert.Equal(altitude, p.altitude, 3);
+            Assert.Equal(azimuth, p.azimuth, 3);
+            Assert.Equal(intensity, p.intensity, 3);
+        }
+
+        // A whole turn: 10 packets of 12 blocks of 32 points, one azimuth per packet, negated.
+        static void AssertTurn(Lidar3DIOObject lidar, float d, float altitude, float intensity)
+        {
+            var p = Points(lidar);
+            AssertPoint(p[0], d, altitude, p[0].azimuth, intensity);
+            Assert.Equal(Enumerable.Range(0, 10).Select(i => -36f * i), p.Select(q => q.azimuth).Distinct().OrderByDescending(a => a));
+        }
+
+        // Device-info packet: motor speed 600 rpm at bytes 8-9, laser 0 at +15 degrees from byte 468.
+        static byte[] Difop()
+        {
+            var b = new byte[1248];
+            b[8] = 600 >> 8; b[9] = 600 & 255;
+            b[469] = 1500 >> 8; b[470] = 1500 & 255;
+            return b;
+        }
+
+        // RoboSense-style data packet: 42-byte header, 12 blocks of flag, big-endian azimuth and
+        // 32 big-endian distances with an intensity byte each.
+        static byte[] Msop(int n, int d, byte intensity)
+        {
+            var b = new byte[1248];
+            int azimuth = n % 10 * 3600;
+            for (int blk = 0; blk < 12; blk++)
+            {
+                int at = 42 + blk * 100;
+                b[at] = 0xff; b[at + 1] = 0xee;
+                b[at + 2] = (byte)(azimuth >> 8); b[at + 3] = (byte)azimuth;
+                for (int s = 0; s < 32; s++)
+                {
+                    b[at + 4 + s * 3] = (byte)(d >> 8); b[at + 5 + s * 3] = (byte)d; b[at + 6 + s * 3] = intensity;
+                }
+            }
+            b[25] = (byte)(n / 100); // seconds; the rest of n * 10 ms is stamped by each driver's format
+            return b;
+        }
+
+        [Fact]
+        public void Helios16SplitsTurnsByPacketTime()
+        {
+            var lidar = Host.Init<Lidar3DIOObject>("Helios16");
+            int msop = Host.FreeUdpPort(), difop = Host.FreeUdpPort();
+            Host.Set(lidar, "_msopPort", msop);
+            Host.Set(lidar, "_difopPort", difop);
+            Host.Call(lidar, "Start", "127.0.0.1");
+            Host.Stream(msop, n =>
+            {
+                if (n % 20 == 0) Host.Send(difop, Difop());
+                var b = Msop(n, 2000, 128);
+                BitConverter.GetBytes(n % 100 * 10000).Reverse().ToArray().CopyTo(b, 26); // microseconds
+                return b;
+            }, () => Points(lidar).Length == 3840);
+            AssertTurn(lidar, 1000, 15, 0.5f);
+        }
+
+        [Fact]
+        public void RsLidar16SplitsTurnsByPacketTime()
+        {
+            var lidar = Host.Init<Lidar3DIOObject>("RSLidar16", "127.0.0.1");
+            int msop = Host.FreeUdpPort();
+            Host.Set(lidar, "msopPort", msop);
+            Host.Stream(msop, n =>
+            {
+                if (n % 20 == 0) Host.Send(7788, Difop());
+                var b = Msop(n, 200, 9);
+                b[26] = (byte)(n % 100 * 10 >> 8); b[27] = (byte)(n % 100 * 10); // milliseconds
+                return b;
+            }, () => Points(lidar).Length == 3840);
+            AssertTurn(lidar, 1000, -15, 9);
+        }
+
+        [Fact]
+        public void LeishenC16PublishesFromTenthTurn()
+        {
+            var lidar = Host.Init<LeishenC16>("LeishenC16");
+            lidar.Start("127.0.0.1");
+            Host.Stream(2368, n =>
+            {
+                if (n % 20 == 0) Host.Send(2369, Difop());
+                var b = new byte[1212];
+                int azimuth = n % 10 * 3600;
+                for (int blk = 0; blk < 12; blk++)
+                {
+                    b[blk * 100 + 2] = (byte)azimuth; b[blk * 100 + 3] = (byte)(azimuth >> 8);
+                    for (int s = 0; s < 32; s++)
+                    {
+                        b[blk * 100 + 4 + s * 3] = 250; b[blk * 100 + 6 + s * 3] = 64;
+                    }
+                }
+                new byte[] { 26, 12, 25, 8, (byte)(n / 6000), (byte)(n / 100 % 60) }.CopyTo(b, 1200);
+                BitConverter.GetBytes(n % 100 * 10000000).CopyTo(b, 1206); // nanoseconds
+                return b;
+            }, () => Points(lidar).Length == 3840);
+            Assert.True(lidar.frame >= 12);
+            AssertTurn(lidar, 1000, -15, 0.25f);
+        }
+
+        [Fact]
+        public void Wlr720PublishesWhenFrameNumberChanges()
+        {
+            var lidar = Host.Init<WLR720Lidar>("WLR720Lidar");
+            int port = Host.FreeUdpPort();
+            lidar.SetHostIpAndPort("127.0.0.1", port);
+            lidar.Start("127.0.0.1");
+            Host.Stream(port, n =>
+            {
+                var b = new byte[1253];
+                b[0] = 0xff; b[1] = 0xdd; b[2] = 16; b[3] = 1; b[4] = 18;
+                for (int blk = 0; blk < 18; blk++)
+                {
+                    BitConverter.GetBytes((ushort)(blk * 100)).CopyTo(b, 5 + blk * 66);
+                    for (int c = 0; c < 16; c++)
+                    {
+                        BitConverter.GetBytes((ushort)250).CopyTo(b, 7 + blk * 66 + c * 4);
+                        b[10 + blk * 66 + c * 4] = 100;
+                    }
+                }
+                b[1196] = (byte)(n / 2); // frame number, two packets each
+                return b;
+            }, () => Points(lidar).Length == 576);
+            var p = Points(lidar);
+            AssertPoint(p[0], 1000, 14, 0, 0.01f);
+            AssertPoint(p[17 * 16 + 15], 1000, -16, -17, 0.01f);
+        }
+
+        [Fact]
+        public void OusterReadsConfigurationThenPublishesOnThirdFrameId()
+        {
+            int port = Host.FreeUdpPort();
+            var dev = Host.Device(7501, s =>
+            {
+                var buf = new byte[256];
+                int got;
+                while ((got = s.Read(buf, 0, buf.Length)) > 0)
+                {
+                    var reply = Encoding.ASCII.GetString(buf, 0, got).StartsWith("get_config_param")
+                        ? "{\"udp_port_lidar\":" + port + ",\"lidar_mode\":\"1024x10\"}"
+                        : "{\"lidar_origin_to_beam_origin_mm\":1,\"beam_altitude_angles\":[10,-10],\"beam_azimuth_angles\":[1,2]}";
+                    s.Write(Encoding.ASCII.GetBytes(reply));
+                }
+            });
+            try
+            {
+                var lidar = Host.Init<Lidar3DIOObject>("Ouster", "127.0.0.1");
+                Host.Stream(port, n =>
+                {
+                    var b = new byte[16 * 44];
+                    for (int col = 0; col < 16; col++)
+                    {
+                        BitConverter.GetBytes((short)256).CopyTo(b, col * 44 + 8); // a quarter turn
+                        BitConverter.GetBytes((short)(n + 1)).CopyTo(b, col * 44 + 10);
+                        BitConverter.GetBytes(1000).CopyTo(b, col * 44 + 16);
+                        b[col * 44 + 20] = 7;
+                        BitConverter.GetBytes(2000).CopyTo(b, col * 44 + 28);
+                    }
+                    return b;
+                }, () => Points(lidar).Length > 0);
+                var p = Points(lidar);
+                Assert.Equal(32, p.Length);
+                AssertPoint(p[0], 1000, 10, 269, 7);
+                AssertPoint(p[1], 2000, -10, 268, 0);
+            }
+            finally { dev.Stop(); }
+        }
+
         [Fact]
         public void RsLidarM1PublishesFrameOnSerialJump()
         {
@@ -23,11 +205,7 @@ namespace LidarController.Tests
                 b[at + 6] = 255;
                 return b;
             }, () => lidar.get3DPoints().Length > 0);
-            var p = LidarOutput3D.deserialize(lidar.get3DPoints()).points[0];
-            Assert.Equal(1000, p.d);
-            Assert.Equal(1f, p.altitude, 3);
-            Assert.Equal(5f, p.azimuth, 3);
-            Assert.Equal(1f, p.intensity, 3);
+            AssertPoint(Points(lidar)[0], 1000, 1, 5, 1);
         }
     }
 }

@@ -25,6 +25,12 @@ namespace LidarController.Tests
             return io;
         }
 
+        // Drivers are internal to the plug-in; the host reaches their Start and settings by reflection.
+        public static object Call(object o, string method, params object[] args) => o.GetType().GetMethod(method).Invoke(o, args);
+
+        public static void Set(object o, string field, object value) =>
+            o.GetType().GetField(field, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(o, value);
+
         public static void WaitFor(Func<bool> ok, int ms = 15000)
         {
             var end = DateTime.Now.AddMilliseconds(ms);

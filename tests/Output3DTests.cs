@@ -33,7 +33,7 @@ namespace LidarController.Tests
         public void Mid360FrameIsPublishedDrawnRecordedAndReplayed()
         {
             var lidar = Host.Init<Lidar3DIOObject>("Mid360");
-            lidar.GetType().GetMethod("Start").Invoke(lidar, new object[] { "127.0.0.1", "127.0.0.1" });
+            Host.Call(lidar, "Start", "127.0.0.1", "127.0.0.1");
             lidar.OpenUI(new Terminal());
             var panel = PanelOf(lidar, typeof(Lidar3DIOObject));
             var dirs = new[] { "Select Dir", "Select PCD Dir", "Select TXT Dir", "Select ros2bag Dir" }.ToDictionary(b => b, b =>
