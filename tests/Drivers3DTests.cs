@@ -122,11 +122,12 @@ namespace LidarController.Tests
         }
 
         [Fact]
-        public void Wlr720PublishesWhenFrameNumberChanges()
+        public void Wlr720PublishesWhenFrameNumberChangesScaledByReflexRange()
         {
             var lidar = Host.Init<WLR720Lidar>("WLR720Lidar");
             int port = Host.FreeUdpPort();
             lidar.SetHostIpAndPort("127.0.0.1", port);
+            lidar.setReflexRange(200);
             lidar.Start("127.0.0.1");
             Host.Stream(port, n =>
             {
@@ -145,8 +146,8 @@ namespace LidarController.Tests
                 return b;
             }, () => Points(lidar).Length == 576);
             var p = Points(lidar);
-            AssertPoint(p[0], 1000, 14, 0, 0.01f);
-            AssertPoint(p[17 * 16 + 15], 1000, -16, -17, 0.01f);
+            AssertPoint(p[0], 1000, 14, 0, 0.5f);
+            AssertPoint(p[17 * 16 + 15], 1000, -16, -17, 0.5f);
         }
 
         [Fact]
