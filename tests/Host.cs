@@ -28,8 +28,13 @@ namespace LidarController.Tests
         // Drivers are internal to the plug-in; the host reaches their Start and settings by reflection.
         public static object Call(object o, string method, params object[] args) => o.GetType().GetMethod(method).Invoke(o, args);
 
-        public static void Set(object o, string field, object value) =>
-            o.GetType().GetField(field, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(o, value);
+        public static void Set(object o, string field, object value) => Field(o.GetType(), field).SetValue(o, value);
+
+        // declaring names the class that holds a private field, when it is a base of o's type.
+        public static T Get<T>(object o, string field, Type declaring = null) => (T)Field(declaring ?? o.GetType(), field).GetValue(o);
+
+        static System.Reflection.FieldInfo Field(Type t, string field) =>
+            t.GetField(field, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
 
         public static void WaitFor(Func<bool> ok, int ms = 15000)
         {

@@ -79,7 +79,7 @@ namespace LidarController.Tests
             sim.setMask(0, 10);
             sim.setMaskDist(0, 1015);
             sim.OpenUI(new Terminal());
-            var panel = (Panel)sim.GetType().GetField("control", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(sim);
+            var panel = Host.Get<Panel>(sim, "control");
             panel.Folder = replayDir;
             panel.Press("init");
             var replay = JsonConvert.DeserializeObject<LidarPoint2D[]>(sim.getPoints());

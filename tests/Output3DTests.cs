@@ -2,7 +2,6 @@ using System;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using CycleGUI;
 using CycleGUI.API;
 using Xunit;
@@ -11,9 +10,6 @@ namespace LidarController.Tests
 {
     public class Output3DTests
     {
-        static Panel PanelOf(object o, Type t) =>
-            (Panel)t.GetField(t == typeof(Lidar3DIOObject) ? "control" : "panel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-
         // Mid360 packet: dot count at 5, nanosecond timestamp at 28, then 14-byte points x, y, z, reflectivity.
         static byte[] Mid360Packet(int n)
         {
@@ -35,7 +31,7 @@ namespace LidarController.Tests
             var lidar = Host.Init<Lidar3DIOObject>("Mid360");
             Host.Call(lidar, "Start", "127.0.0.1", "127.0.0.1");
             lidar.OpenUI(new Terminal());
-            var panel = PanelOf(lidar, typeof(Lidar3DIOObject));
+            var panel = Host.Get<Panel>(lidar, "control", typeof(Lidar3DIOObject));
             var dirs = new[] { "Select Dir", "Select PCD Dir", "Select TXT Dir", "Select ros2bag Dir" }.ToDictionary(b => b, b =>
             {
                 panel.Folder = Host.TempDir();
@@ -70,7 +66,7 @@ namespace LidarController.Tests
 
             var sim = Host.Init<Lidar3DIOObject>("SimulateLidar3D");
             sim.OpenUI(new Terminal());
-            var simPanel = PanelOf(sim, sim.GetType());
+            var simPanel = Host.Get<Panel>(sim, "panel");
             simPanel.Folder = cap;
             foreach (var b in new[] { "init", "next", "next" }) simPanel.Press(b);
             Assert.Contains(Directory.GetFiles(cap), f => Lidar3DIOObject.Unzip(File.ReadAllBytes(f)).SequenceEqual(sim.get3DPoints()));
