@@ -41,7 +41,9 @@ namespace LidarController.Tests
             foreach (var t in new[] { "Capture to lidarzip", "save PCD", "save TXT", "Record ROS2 Bag" }) panel.Press(t);
 
             string cap = dirs["Select Dir"];
-            Host.Stream(56301, Mid360Packet, () => Directory.GetFiles(cap).Length >= 3 && lidar.rosbagMessageCount > 0);
+            // Frames settle at 300 points from the fifth; PCD and TXT rewrite one file per frame, so
+            // streaming past that keeps an earlier, smaller frame from being the last one written.
+            Host.Stream(56301, Mid360Packet, () => Directory.GetFiles(cap).Length >= 6 && lidar.rosbagMessageCount > 0);
             panel.Press("Record ROS2 Bag");
 
             var points = LidarOutput3D.deserialize(lidar.get3DPoints()).points;
