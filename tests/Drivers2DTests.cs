@@ -155,7 +155,9 @@ namespace LidarController.Tests
                     }
             });
             var lidar = Host.Init<Lidar2DIOObject>("WLR719Lidar", "127.0.0.1");
-            Host.WaitFor(() => lidar.cachedLidar != null && lidar.scanC > 1);
+            // The driver drops any read that is not exactly one packet, which a busy machine can
+            // cause, so wait for a rotation with all 13 sectors.
+            Host.WaitFor(() => lidar.cachedLidar != null && lidar.scanC > 1 && Points(lidar).Length == 13 * 300);
             var p = Points(lidar);
             Assert.True(p.Length % 300 == 0);
             var d3 = p.Where(q => q.d == 3).Select(q => q.th).ToArray();
