@@ -1030,9 +1030,9 @@ namespace LidarController
                 so.Post(lastPost, signalChange: false);
                 if (displaying) draw();
 
-                // tick is read as Unix milliseconds and shown in local time; PCD and TXT names
-                // become tick&HH-mm-ss.fff, so two frames with the same tick write to the same
-                // file.
+                // tick is the frame's time in Unix milliseconds, shown in local time; PCD and TXT
+                // names become tick&HH-mm-ss.fff, one file per frame.
+                tick = DateTimeOffset.Now.ToUnixTimeMilliseconds();
                 DateTime tm = System.DateTimeOffset.FromUnixTimeMilliseconds(tick).LocalDateTime;
                 var timestr = tm.ToString("HH-mm-ss.fff");
                 // Each recorder is gated by its own flag and directory; frames with 20 or fewer

@@ -79,8 +79,9 @@ namespace LidarController.Tests
             AssertTurn(lidar, 1000, 15, 0.5f);
         }
 
+        // The device clock reads day 26, whose milliseconds exceed an int.
         [Fact]
-        public void RsLidar16SplitsTurnsByPacketTime()
+        public void RsLidar16SplitsTurnsByPacketTimeLateInMonth()
         {
             var lidar = Host.Init<Lidar3DIOObject>("RSLidar16", "127.0.0.1");
             int msop = Host.FreeUdpPort();
@@ -89,6 +90,7 @@ namespace LidarController.Tests
             {
                 if (n % 20 == 0) Host.Send(7788, Difop());
                 var b = Msop(n, 200, 9);
+                b[22] = 26;
                 b[26] = (byte)(n % 100 * 10 >> 8); b[27] = (byte)(n % 100 * 10); // milliseconds
                 return b;
             }, () => Points(lidar).Length == 3840);
@@ -190,23 +192,32 @@ namespace LidarController.Tests
             finally { dev.Stop(); }
         }
 
+        // Each frame goes out with the next tick; a step other than one raises the skip toast.
         [Fact]
-        public void RsLidarM1PublishesFrameOnSerialJump()
+        public void RsLidarM1PublishesFrameOnSerialJumpWithRisingTick()
         {
-            var lidar = Host.Init<Lidar3DIOObject>("RSLidarM1", "127.0.0.1");
-            Host.Stream(6699, n =>
+            var console = Console.Out;
+            var toasts = new System.IO.StringWriter();
+            Console.SetOut(System.IO.TextWriter.Synchronized(toasts));
+            try
             {
-                var b = new byte[1210];
-                int sn = (n / 10 % 2) * 1000 + n % 10;
-                b[4] = (byte)(sn >> 8); b[5] = (byte)sn;
-                int at = 32 + 2; // block 0, point 0: distance, vertical, horizontal, intensity
-                b[at] = 0; b[at + 1] = 200;
-                b[at + 2] = (32768 + 100) >> 8; b[at + 3] = (32768 + 100) & 255;
-                b[at + 4] = (32768 - 500) >> 8; b[at + 5] = (32768 - 500) & 255;
-                b[at + 6] = 255;
-                return b;
-            }, () => lidar.get3DPoints().Length > 0);
-            AssertPoint(Points(lidar)[0], 1000, 1, 5, 1);
+                var lidar = Host.Init<Lidar3DIOObject>("RSLidarM1", "127.0.0.1");
+                Host.Stream(6699, n =>
+                {
+                    var b = new byte[1210];
+                    int sn = (n / 10 % 2) * 1000 + n % 10;
+                    b[4] = (byte)(sn >> 8); b[5] = (byte)sn;
+                    int at = 32 + 2; // block 0, point 0: distance, vertical, horizontal, intensity
+                    b[at] = 0; b[at + 1] = 200;
+                    b[at + 2] = (32768 + 100) >> 8; b[at + 3] = (32768 + 100) & 255;
+                    b[at + 4] = (32768 - 500) >> 8; b[at + 5] = (32768 - 500) & 255;
+                    b[at + 6] = 255;
+                    return b;
+                }, () => lidar.get3DPoints().Length > 0 && LidarOutput3D.deserialize(lidar.get3DPoints()).tick >= 3);
+                AssertPoint(Points(lidar)[0], 1000, 1, 5, 1);
+                Assert.DoesNotContain(lidar.Name + " has skipped", toasts.ToString());
+            }
+            finally { Console.SetOut(console); }
         }
     }
 }

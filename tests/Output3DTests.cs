@@ -41,8 +41,7 @@ namespace LidarController.Tests
             foreach (var t in new[] { "Capture to lidarzip", "save PCD", "save TXT", "Record ROS2 Bag" }) panel.Press(t);
 
             string cap = dirs["Select Dir"];
-            // Frames settle at 300 points from the fifth; PCD and TXT rewrite one file per frame, so
-            // streaming past that keeps an earlier, smaller frame from being the last one written.
+            // Frames settle at 300 points from the fifth.
             Host.Stream(56301, Mid360Packet, () => Directory.GetFiles(cap).Length >= 6 && lidar.rosbagMessageCount > 0);
             panel.Press("Record ROS2 Bag");
 
@@ -53,9 +52,16 @@ namespace LidarController.Tests
             Assert.Equal(Math.Atan2(10, 1000) / Math.PI * 180, points[1].azimuth, 3);
             Assert.NotEmpty(Painter.GetPainter(lidar.Name).Dots);
             Assert.All(Directory.GetFiles(cap), f => Assert.Matches(@"Lidar-\d{6}\(\d+\)\.lidarzip$", f));
-            System.Threading.Thread.Sleep(300); // PCD and TXT are written on pool tasks
-            Assert.StartsWith("1000 0 0 0", File.ReadAllText(Directory.GetFiles(dirs["Select TXT Dir"]).Single()));
-            Assert.Contains($"POINTS {points.Length}\nDATA ascii\n1 0 0 50 0 0\n", File.ReadAllText(Directory.GetFiles(dirs["Select PCD Dir"]).Single()));
+
+            // Every recorded frame gets its own PCD and TXT file, named from its Unix milliseconds.
+            string pcd = dirs["Select PCD Dir"], txt = dirs["Select TXT Dir"];
+            Host.WaitFor(() => Directory.GetFiles(pcd).Length == Directory.GetFiles(cap).Length && Directory.GetFiles(txt).Length == Directory.GetFiles(cap).Length);
+            System.Threading.Thread.Sleep(300); // the recorders write on pool tasks
+            var frames = Directory.GetFiles(cap).Select(f => LidarOutput3D.deserialize(Lidar3DIOObject.Unzip(File.ReadAllBytes(f))).points.Length).OrderBy(n => n);
+            Assert.Equal(frames, Directory.GetFiles(pcd).Select(f => File.ReadAllLines(f).Length - 11).OrderBy(n => n));
+            Assert.Equal(frames, Directory.GetFiles(txt).Select(f => File.ReadAllLines(f).Length).OrderBy(n => n));
+            Assert.StartsWith("1000 0 0 0", File.ReadAllText(Directory.GetFiles(txt).Max()));
+            Assert.Contains($"POINTS {points.Length}\nDATA ascii\n1 0 0 50 0 0\n", File.ReadAllText(Directory.GetFiles(pcd).Max()));
 
             var bag = Directory.GetDirectories(dirs["Select ros2bag Dir"]).Single();
             using (var db = new SQLiteConnection("Data Source=" + Directory.GetFiles(bag, "*.db3").Single()))

@@ -64,7 +64,7 @@ namespace LidarController.LidarTypes3D
         /// </summary>
         struct parseConfig
         {  
-            public int pTime;
+            public long pTime;
             public byte[] pck;
             public int idx;
         }
@@ -118,7 +118,7 @@ namespace LidarController.LidarTypes3D
                 }
                 // Combines bytes 22–25 as day, hour, minute and second multiples of 1000, and adds
                 // bytes 26–27 as a two-byte count. Only differences of this value are used.
-                p.pTime = p.pck[22] * 1000 * 60 * 60 * 24 + p.pck[23] * 1000 * 60 * 60 + p.pck[24] * 1000 * 60 + p.pck[25] * 1000 + p.pck[26] * 256 + p.pck[27];
+                p.pTime = p.pck[22] * 1000L * 60 * 60 * 24 + p.pck[23] * 1000 * 60 * 60 + p.pck[24] * 1000 * 60 + p.pck[25] * 1000 + p.pck[26] * 256 + p.pck[27];
                 // Skips the 42-byte packet header. Each of the 12 blocks is 100 bytes: 2 flag
                 // bytes, a 2-byte azimuth and 32 channels of 3 bytes.
                 p.idx = 42;

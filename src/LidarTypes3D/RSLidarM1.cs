@@ -170,7 +170,7 @@ namespace LidarController.LidarTypes3D
 
             tcnt = tailID;
 
-            frame++;
+            frame = ++scanC;
             interval = (DateTime.Now - _ticStart).TotalMilliseconds;
             // Converts stopwatch ticks to milliseconds.
             processTime = (sw.ElapsedTicks - start) / ((double)Stopwatch.Frequency) * 1000.0;
