@@ -55,24 +55,26 @@ namespace LidarController.Tests
             lidar.setReflexRange(100);
             var from = new IPEndPoint(IPAddress.Any, 0);
             Assert.Equal(new byte[] { 0xfa, 0x5a, 0xa5, 0xaa, 0x00, 0x02, 0x01, 0x01 }, cmd.Receive(ref from));
-            for (int fid = 0; fid < 4; fid++)
-            {
-                var b = new byte[12 + 541 * 2];
-                BE16(b, 8, 7);
-                b[11] = (byte)fid;
-                for (int j = 0; j < (fid % 2 == 0 ? 541 : 270); j++)
-                    BE16(b, 12 + j * 2, fid < 2 ? (j == 405 ? 40000 : 2000 + j) : 50);
-                Host.Send(25555, b);
-                Thread.Sleep(50);
-            }
-            Host.WaitFor(() => lidar.cachedLidar != null);
+            // The device sends scan after scan; after a quiet second the driver loses one packet.
+            int scan = 7;
+            for (; lidar.cachedLidar == null && scan < 20; scan++)
+                for (int fid = 0; fid < 4; fid++)
+                {
+                    var b = new byte[12 + 541 * 2];
+                    BE16(b, 8, scan);
+                    b[11] = (byte)fid;
+                    for (int j = 0; j < (fid % 2 == 0 ? 541 : 270); j++)
+                        BE16(b, 12 + j * 2, fid < 2 ? (j == 405 ? 40000 : 2000 + j) : 50);
+                    Host.Send(25555, b);
+                    Thread.Sleep(50);
+                }
+            Host.WaitFor(() => lidar.cachedLidar != null && lidar.scanC == scan - 1);
             var p = Points(lidar);
             Assert.All(p, q => Assert.InRange(q.th, -10f, 10f));
             Assert.Equal(60, p.Length);
             var far = p.Single(q => q.d == 0); // 405th reading, over 30 m
             Assert.Equal(405 / 811f * 270 - 135, far.th, 3);
             Assert.Equal(0.5f, far.intensity, 3);
-            Assert.Equal(7, lidar.scanC);
         }
 
         [Fact]

@@ -38,11 +38,16 @@ namespace LidarController.Tests
                 panel.Press(b);
                 return panel.Folder;
             });
+
+            // Mid360 closes its first frames on consecutive packets, which a loaded machine can
+            // take within one millisecond; from the fifth they are ten packets apart.
+            int sent = 0;
+            Func<int, byte[]> next = _ => Mid360Packet(sent++);
+            Host.Stream(56301, next, () => lidar.frame >= 5);
             foreach (var t in new[] { "Capture to lidarzip", "save PCD", "save TXT", "Record ROS2 Bag" }) panel.Press(t);
 
             string cap = dirs["Select Dir"];
-            // Frames settle at 300 points from the fifth.
-            Host.Stream(56301, Mid360Packet, () => Directory.GetFiles(cap).Length >= 6 && lidar.rosbagMessageCount > 0);
+            Host.Stream(56301, next, () => Directory.GetFiles(cap).Length >= 6 && lidar.rosbagMessageCount > 0);
             panel.Press("Record ROS2 Bag");
 
             var points = LidarOutput3D.deserialize(lidar.get3DPoints()).points;
