@@ -10,11 +10,13 @@ namespace LidarController.Tests
     // devices turn 36 degrees per packet sent every 10 ms of device time, so ten packets make a turn.
     public class Drivers3DTests
     {
-        static LidarPoint3D[] Points(Lidar3DIOObject l)
+        static LidarOutput3D Frame(Lidar3DIOObject l)
         {
             var b = l.get3DPoints();
-            return b.Length == 0 ? new LidarPoint3D[0] : LidarOutput3D.deserialize(b).points;
+            return b.Length == 0 ? new LidarOutput3D { points = new LidarPoint3D[0] } : LidarOutput3D.deserialize(b);
         }
+
+        static LidarPoint3D[] Points(Lidar3DIOObject l) => Frame(l).points;
 
         static void AssertPoint(LidarPoint3D p, float d, float altitude, float azimuth, float intensity)
         {
@@ -213,7 +215,7 @@ namespace LidarController.Tests
                     b[at + 4] = (32768 - 500) >> 8; b[at + 5] = (32768 - 500) & 255;
                     b[at + 6] = 255;
                     return b;
-                }, () => lidar.get3DPoints().Length > 0 && LidarOutput3D.deserialize(lidar.get3DPoints()).tick >= 3);
+                }, () => Frame(lidar).tick >= 3);
                 AssertPoint(Points(lidar)[0], 1000, 1, 5, 1);
                 Assert.DoesNotContain(lidar.Name + " has skipped", toasts.ToString());
             }

@@ -62,7 +62,7 @@ namespace LidarController.Tests
             string pcd = dirs["Select PCD Dir"], txt = dirs["Select TXT Dir"];
             Host.WaitFor(() => Directory.GetFiles(pcd).Length == Directory.GetFiles(cap).Length && Directory.GetFiles(txt).Length == Directory.GetFiles(cap).Length);
             System.Threading.Thread.Sleep(300); // the recorders write on pool tasks
-            var frames = Directory.GetFiles(cap).Select(f => LidarOutput3D.deserialize(Lidar3DIOObject.Unzip(File.ReadAllBytes(f))).points.Length).OrderBy(n => n);
+            var frames = Directory.GetFiles(cap).Select(f => LidarOutput3D.deserialize(Lidar3DIOObject.Unzip(File.ReadAllBytes(f))).points.Length).OrderBy(n => n).ToArray();
             Assert.Equal(frames, Directory.GetFiles(pcd).Select(f => File.ReadAllLines(f).Length - 11).OrderBy(n => n));
             Assert.Equal(frames, Directory.GetFiles(txt).Select(f => File.ReadAllLines(f).Length).OrderBy(n => n));
             Assert.StartsWith("1000 0 0 0", File.ReadAllText(Directory.GetFiles(txt).Max()));
