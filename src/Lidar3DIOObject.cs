@@ -117,10 +117,15 @@ namespace LidarController
         private SQLiteConnection _rosbagConnection;
         /// <summary>
         /// Messages waiting for the writer thread: topic id (1 lidar, 2 IMU), timestamp in
-        /// milliseconds and the CDR payload.
+        /// nanoseconds, as the bag stores it, and the CDR payload.
         /// </summary>
         private BlockingCollection<(int topicId, long timestamp, byte[] data)> _rosbagQueue;
         private Thread _rosbagWriterThread;
+        /// <summary>
+        /// Held by Output while it enqueues a frame and by StopRosbagRecording while it clears
+        /// isRosbagRecording, so no frame is added once the queue may be completed or released.
+        /// </summary>
+        private readonly object _rosbagLock = new object();
 
         /// <summary>
         /// Scan counter of the previous accepted frame; -1 means none yet, so the first frame never
@@ -339,6 +344,7 @@ namespace LidarController
             string fn = pcdfname + "/" + name + ".pcd";
             Task.Run(() =>
             {
+                int written = points.Count(p => !float.IsNaN(p.d));
                 StringBuilder sb = new StringBuilder(points.Length * 64);
                 sb.AppendLine("# .PCD v0.7 - Point Cloud Data file format");
                 sb.AppendLine("VERSION 0.7");
@@ -346,10 +352,10 @@ namespace LidarController
                 sb.AppendLine("SIZE 4 4 4 4 4 8");
                 sb.AppendLine("TYPE F F F F I I");
                 sb.AppendLine("COUNT 1 1 1 1 1 1");
-                sb.AppendLine($"WIDTH {points.Length}");
+                sb.AppendLine($"WIDTH {written}");
                 sb.AppendLine("HEIGHT 1");
                 sb.AppendLine("VIEWPOINT 0 0 0 1 0 0 0");
-                sb.AppendLine($"POINTS {points.Length}");
+                sb.AppendLine($"POINTS {written}");
                 sb.AppendLine("DATA ascii");
                 for (int i = 0; i < points.Length; i++)
                 {
@@ -591,21 +597,22 @@ namespace LidarController
             // Stopping when not recording is a no-op.
             if (!isRosbagRecording) return;
 
-            // Cleared first so Output stops enqueueing while the queue is being completed.
-            isRosbagRecording = false;
+            // Cleared first, under the lock Output enqueues in, so no frame is added once the queue
+            // is being completed.
+            lock (_rosbagLock) isRosbagRecording = false;
 
             try
             {
                 // 等待写盘线程写完队列
                 _rosbagQueue?.CompleteAdding();
-                // Waits up to 10 seconds for the writer to drain and exit; past that the code goes
-                // on to query and close the connection anyway.
-                _rosbagWriterThread?.Join(TimeSpan.FromSeconds(10));
+                // Waits for the writer to drain the queue and exit before the connection is queried
+                // and closed.
+                _rosbagWriterThread?.Join();
 
                 // 统计各topic消息数和实际时间戳范围
                 int lidarCount = 0;
                 int imuCount = 0;
-                long minTimestamp = long.MaxValue;
+                long minTimestamp = 0L;
                 long maxTimestamp = 0L;
 
                 // 先统计再关闭连接
@@ -633,12 +640,13 @@ namespace LidarController
                     cmd.CommandText = "SELECT MIN(timestamp), MAX(timestamp) FROM messages";
                     using (SQLiteDataReader reader = cmd.ExecuteReader())
                     {
-                        // MIN and MAX return NULL on an empty table; the timestamps then keep
-                        // their initial values and the duration below becomes 0.
+                        // The bag stores nanoseconds, taken back to milliseconds here. MIN and MAX
+                        // return NULL on an empty table; the timestamps then stay 0, and so does
+                        // the duration below.
                         if (reader.Read() && !reader.IsDBNull(0))
                         {
-                            minTimestamp = reader.GetInt64(0);
-                            maxTimestamp = reader.GetInt64(1);
+                            minTimestamp = reader.GetInt64(0) / 1_000_000;
+                            maxTimestamp = reader.GetInt64(1) / 1_000_000;
                         }
                     }
                 }
@@ -692,11 +700,11 @@ namespace LidarController
 
             // 将LidarPoint3D[]序列化为PointCloud2格式
             byte[] pointCloudData = SerializePointCloud2(points);
-            // The first point's timestamp is taken as milliseconds, like every timestamp in the
-            // bag; an empty frame falls back to the current UTC time in ms.
+            // The first point's timestamp is taken as milliseconds; an empty frame falls back to
+            // the current UTC time in ms. The bag stores it in nanoseconds.
             long timestamp = points.Length > 0 ? points[0].timestamp : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
-            if (!_rosbagQueue.TryAdd((1, timestamp, pointCloudData))) // /lidar_points topic
+            if (!_rosbagQueue.TryAdd((1, timestamp * 1_000_000, pointCloudData))) // /lidar_points topic
                 Console.WriteLine("[Rosbag] 队列已满，丢弃一帧点云");
         }
 
@@ -713,7 +721,7 @@ namespace LidarController
 
                 // Stops at the first full-queue rejection, so the remaining IMU samples of that
                 // frame are dropped along with it.
-                if (!_rosbagQueue.TryAdd((2, imu.timestamp, imuSerialized))) // /imu topic
+                if (!_rosbagQueue.TryAdd((2, imu.timestamp * 1_000_000, imuSerialized))) // /imu topic
                 {
                     Console.WriteLine("[Rosbag] 队列已满，丢弃一帧IMU");
                     break;
@@ -838,7 +846,7 @@ namespace LidarController
                     bw.Write(z);
                     bw.Write(pt.intensity);
                     bw.Write(pt.ring);
-                    bw.Write(pt.timestamp);
+                    bw.Write((double)pt.timestamp);
                     bw.Write((uint)0); // padding
                 }
 
@@ -1052,6 +1060,7 @@ namespace LidarController
                 }
 
                 // Rosbag录制：每帧都写入，更适合后处理
+                lock (_rosbagLock)
                 if (isRosbagRecording)
                 {
                     AppendPointCloudToRosbag(cachedLidar);

@@ -11,8 +11,10 @@ using Xunit;
 namespace LidarController.Tests
 {
     // Each 2D driver decodes its device's stream into the frame getPoints serves.
-    public class Drivers2DTests
+    public class Drivers2DTests : IDisposable
     {
+        public void Dispose() => Host.CloseDevices();
+
         static LidarPoint2D[] Points(Lidar2DIOObject l) => JsonConvert.DeserializeObject<LidarPoint2D[]>(l.getPoints());
 
         static void BE16(byte[] b, int at, int v) { b[at] = (byte)(v >> 8); b[at + 1] = (byte)v; }
@@ -54,8 +56,17 @@ namespace LidarController.Tests
             lidar.setMask(-10, 10);
             lidar.setReflexRange(100);
             var from = new IPEndPoint(IPAddress.Any, 0);
-            Assert.Equal(new byte[] { 0xfa, 0x5a, 0xa5, 0xaa, 0x00, 0x02, 0x01, 0x01 }, cmd.Receive(ref from));
-            // The device sends scan after scan; after a quiet second the driver loses one packet.
+            var start = new byte[] { 0xfa, 0x5a, 0xa5, 0xaa, 0x00, 0x02, 0x01, 0x01 };
+            cmd.Client.ReceiveTimeout = 5000;
+            Assert.Equal(start, cmd.Receive(ref from));
+            // A packet cut short restarts the driver's loop, which binds its port again and resends
+            // the start command.
+            Host.WithoutGC(() =>
+            {
+                Host.Send(25555, new byte[4]);
+                Assert.Equal(start, cmd.Receive(ref from));
+            });
+            // The device sends scan after scan.
             int scan = 7;
             for (; lidar.cachedLidar == null && scan < 20; scan++)
                 for (int fid = 0; fid < 4; fid++)
@@ -119,6 +130,8 @@ namespace LidarController.Tests
             lidar.fname = dir;
             lidar.start_capture();
             Thread.Sleep(300); // the driver binds its port on its own thread
+            Host.Send(port, new byte[10]); // a packet cut short is skipped, and receiving goes on
+            Thread.Sleep(50);
             for (int k = 0; k < 4; k++)
             {
                 var b = new byte[124];
@@ -143,23 +156,30 @@ namespace LidarController.Tests
         [Fact]
         public void Wlr719OutputsAtSector12()
         {
+            // Each packet arrives in two pieces; the device drops its first connection after one
+            // rotation, and the driver connects again.
+            int connections = 0;
             Host.Device(2110, s =>
             {
-                for (int scan = 1; ; scan++)
+                int c = Interlocked.Increment(ref connections);
+                for (int scan = c * 100; ; scan++)
+                {
                     for (int idx = 0; idx <= 12; idx++)
                     {
                         var b = new byte[1225];
-                        b[9] = (byte)scan;
+                        BE16(b, 8, scan);
                         b[18] = (byte)idx;
                         b[21 + 5 * 4 + 2] = 1; b[21 + 5 * 4 + 3] = 128; // d = 3
-                        s.Write(b, 0, b.Length);
+                        s.Write(b, 0, 600);
+                        Thread.Sleep(2);
+                        s.Write(b, 600, b.Length - 600);
                         Thread.Sleep(5);
                     }
+                    if (c == 1) { s.Close(); return; }
+                }
             });
             var lidar = Host.Init<Lidar2DIOObject>("WLR719Lidar", "127.0.0.1");
-            // The driver drops any read that is not exactly one packet, which a busy machine can
-            // cause, so wait for a rotation with all 13 sectors.
-            Host.WaitFor(() => lidar.cachedLidar != null && lidar.scanC > 1 && Points(lidar).Length == 13 * 300);
+            Host.WaitFor(() => lidar.cachedLidar != null && lidar.scanC > 200 && Points(lidar).Length == 13 * 300);
             var p = Points(lidar);
             Assert.True(p.Length % 300 == 0);
             var d3 = p.Where(q => q.d == 3).Select(q => q.th).ToArray();
@@ -170,9 +190,22 @@ namespace LidarController.Tests
         [Fact]
         public void Hinson2dOutputsFromEleventhRotation()
         {
+            // The first connection gets a bad header, which the driver answers by closing it and
+            // connecting again; the second is closed by the device, and the driver connects again.
+            int connections = 0;
+            bool firstClosed = false;
             Host.Device(8080, s =>
             {
                 s.Read(new byte[8], 0, 8);
+                int c = Interlocked.Increment(ref connections);
+                if (c == 1)
+                {
+                    s.Write(new byte[16]);
+                    s.ReadTimeout = 5000;
+                    firstClosed = s.Read(new byte[1], 0, 1) == 0;
+                    return;
+                }
+                if (c == 2) { s.Close(); return; }
                 for (int f = 0; ; f++)
                 {
                     var b = new byte[16 + 30 * 4];
@@ -190,6 +223,7 @@ namespace LidarController.Tests
             var lidar = Host.Init<Lidar2DIOObject>("Hinson2D");
             Host.Call(lidar, "Start", "127.0.0.1");
             Host.WaitFor(() => lidar.cachedLidar != null && lidar.frame > 11);
+            Assert.True(firstClosed);
             var p = Points(lidar);
             Assert.Equal(30, p.Length);
             Assert.Equal(10f, p[0].th, 3);

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using LidarController.LidarTypes3D;
 using Xunit;
 
@@ -8,8 +9,10 @@ namespace LidarController.Tests
 {
     // Each 3D driver decodes its device's packets into the frame get3DPoints serves. Rotating
     // devices turn 36 degrees per packet sent every 10 ms of device time, so ten packets make a turn.
-    public class Drivers3DTests
+    public class Drivers3DTests : IDisposable
     {
+        public void Dispose() => Host.CloseDevices();
+
         static LidarOutput3D Frame(Lidar3DIOObject l)
         {
             var b = l.get3DPoints();
@@ -104,14 +107,20 @@ namespace LidarController.Tests
         {
             var lidar = Host.Init<LeishenC16>("LeishenC16");
             lidar.Start("127.0.0.1");
-            Host.Stream(2368, n =>
+            // Device info goes out until a frame passes waitDifop; later speed rechecks wait.
+            int sent = 0;
+            long waitDifop = 0;
+            byte[] Packet(int _)
             {
-                if (n % 20 == 0) Host.Send(2369, Difop());
+                int n = sent++;
+                if (lidar.frame <= waitDifop && n % 20 == 0) Host.Send(2369, Difop());
                 var b = new byte[1212];
                 int azimuth = n % 10 * 3600;
                 for (int blk = 0; blk < 12; blk++)
                 {
-                    b[blk * 100 + 2] = (byte)azimuth; b[blk * 100 + 3] = (byte)(azimuth >> 8);
+                    // Halfway through a turn, block 0 reads 350 degrees, a turn behind: it is dropped.
+                    int a = n % 10 == 5 && blk == 0 ? 35000 : azimuth;
+                    b[blk * 100 + 2] = (byte)a; b[blk * 100 + 3] = (byte)(a >> 8);
                     for (int s = 0; s < 32; s++)
                     {
                         b[blk * 100 + 4 + s * 3] = 250; b[blk * 100 + 6 + s * 3] = 64;
@@ -120,9 +129,20 @@ namespace LidarController.Tests
                 new byte[] { 26, 12, 25, 8, (byte)(n / 6000), (byte)(n / 100 % 60) }.CopyTo(b, 1200);
                 BitConverter.GetBytes(n % 100 * 10000000).CopyTo(b, 1206); // nanoseconds
                 return b;
-            }, () => Points(lidar).Length == 3840);
+            }
+            Host.Stream(2368, Packet, () => Points(lidar).Length == 3840 - 32);
             Assert.True(lidar.frame >= 12);
             AssertTurn(lidar, 1000, -15, 0.25f);
+
+            // A dual-return packet while a speed recheck waits for device info: the driver closes
+            // its sockets and starts over.
+            int scan = lidar.scanC;
+            Host.Stream(2368, Packet, () => lidar.scanC / 10 > scan / 10 + 1);
+            var dual = Packet(0);
+            dual[1210] = 57;
+            Host.Send(2368, dual);
+            waitDifop = lidar.frame;
+            Host.Stream(2368, Packet, () => lidar.frame > waitDifop + 2);
         }
 
         [Fact]
@@ -157,41 +177,43 @@ namespace LidarController.Tests
         [Fact]
         public void OusterReadsConfigurationThenPublishesOnThirdFrameId()
         {
-            int port = Host.FreeUdpPort();
-            var dev = Host.Device(7501, s =>
+            // The intrinsics reply comes in two pieces. Packets cut short make the driver read the
+            // configuration again and bind its port anew; whole packets follow from then on.
+            int port = Host.FreeUdpPort(), connections = 0;
+            Host.Device(7501, s =>
             {
+                Interlocked.Increment(ref connections);
                 var buf = new byte[256];
                 int got;
                 while ((got = s.Read(buf, 0, buf.Length)) > 0)
                 {
-                    var reply = Encoding.ASCII.GetString(buf, 0, got).StartsWith("get_config_param")
-                        ? "{\"udp_port_lidar\":" + port + ",\"lidar_mode\":\"1024x10\"}"
-                        : "{\"lidar_origin_to_beam_origin_mm\":1,\"beam_altitude_angles\":[10,-10],\"beam_azimuth_angles\":[1,2]}";
-                    s.Write(Encoding.ASCII.GetBytes(reply));
+                    var reply = Encoding.ASCII.GetBytes(Encoding.ASCII.GetString(buf, 0, got).StartsWith("get_config_param")
+                        ? "{\"udp_port_lidar\":" + port + ",\"lidar_mode\":\"1024x10\"}\n"
+                        : "{\"lidar_origin_to_beam_origin_mm\":1,\"beam_altitude_angles\":[10,-10],\"beam_azimuth_angles\":[1,2]}\n");
+                    s.Write(reply, 0, 20);
+                    Thread.Sleep(50);
+                    s.Write(reply, 20, reply.Length - 20);
                 }
             });
-            try
+            var lidar = Host.Init<Lidar3DIOObject>("Ouster", "127.0.0.1");
+            Host.WithoutGC(() => Host.Stream(port, n =>
             {
-                var lidar = Host.Init<Lidar3DIOObject>("Ouster", "127.0.0.1");
-                Host.Stream(port, n =>
+                if (connections < 2) return new byte[8];
+                var b = new byte[16 * 44];
+                for (int col = 0; col < 16; col++)
                 {
-                    var b = new byte[16 * 44];
-                    for (int col = 0; col < 16; col++)
-                    {
-                        BitConverter.GetBytes((short)256).CopyTo(b, col * 44 + 8); // a quarter turn
-                        BitConverter.GetBytes((short)(n + 1)).CopyTo(b, col * 44 + 10);
-                        BitConverter.GetBytes(1000).CopyTo(b, col * 44 + 16);
-                        b[col * 44 + 20] = 7;
-                        BitConverter.GetBytes(2000).CopyTo(b, col * 44 + 28);
-                    }
-                    return b;
-                }, () => Points(lidar).Length > 0);
-                var p = Points(lidar);
-                Assert.Equal(32, p.Length);
-                AssertPoint(p[0], 1000, 10, 269, 7);
-                AssertPoint(p[1], 2000, -10, 268, 0);
-            }
-            finally { dev.Stop(); }
+                    BitConverter.GetBytes((short)256).CopyTo(b, col * 44 + 8); // a quarter turn
+                    BitConverter.GetBytes((short)(n + 1)).CopyTo(b, col * 44 + 10);
+                    BitConverter.GetBytes(1000).CopyTo(b, col * 44 + 16);
+                    b[col * 44 + 20] = 7;
+                    BitConverter.GetBytes(2000).CopyTo(b, col * 44 + 28);
+                }
+                return b;
+            }, () => connections >= 2 && Points(lidar).Length > 0));
+            var p = Points(lidar);
+            Assert.Equal(32, p.Length);
+            AssertPoint(p[0], 1000, 10, 269, 7);
+            AssertPoint(p[1], 2000, -10, 268, 0);
         }
 
         // Each frame goes out with the next tick; a step other than one raises the skip toast.

@@ -56,6 +56,15 @@ namespace LidarController.Tests
             return ((IPEndPoint)u.Client.LocalEndPoint).Port;
         }
 
+        // Runs act with no garbage collection, so a socket a driver leaves open is not closed by its
+        // finalizer meanwhile, as in a host that allocates little.
+        public static void WithoutGC(Action act)
+        {
+            Assert.True(GC.TryStartNoGCRegion(50_000_000));
+            try { act(); }
+            finally { GC.EndNoGCRegion(); }
+        }
+
         public static void Send(int port, byte[] data)
         {
             using var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
@@ -76,11 +85,14 @@ namespace LidarController.Tests
             Assert.True(ok());
         }
 
+        static readonly System.Collections.Concurrent.ConcurrentBag<IDisposable> devices = new System.Collections.Concurrent.ConcurrentBag<IDisposable>();
+
         // Runs a TCP device on a background thread; serve gets each accepted connection's stream.
         public static TcpListener Device(int port, Action<NetworkStream> serve)
         {
             var l = new TcpListener(IPAddress.Loopback, port);
             l.Start();
+            devices.Add(l);
             new Thread(() =>
             {
                 try
@@ -88,12 +100,20 @@ namespace LidarController.Tests
                     while (true)
                     {
                         var c = l.AcceptTcpClient();
+                        devices.Add(c);
                         new Thread(() => { try { serve(c.GetStream()); } catch { } }) { IsBackground = true }.Start();
                     }
                 }
                 catch { }
             }) { IsBackground = true }.Start();
             return l;
+        }
+
+        // Stops the devices and closes their connections, so their drivers stop streaming once the
+        // test that started them ends.
+        public static void CloseDevices()
+        {
+            while (devices.TryTake(out var d)) d.Dispose();
         }
     }
 }

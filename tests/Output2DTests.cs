@@ -11,8 +11,10 @@ using Xunit;
 
 namespace LidarController.Tests
 {
-    public class Output2DTests
+    public class Output2DTests : IDisposable
     {
+        public void Dispose() => Host.CloseDevices();
+
         // LMS511 telegram: frame id at token 8, start angle, resolution and count at 23-25, then
         // the distances, all hex.
         static byte[] Lms511Scan(int frameId, int n) =>
@@ -20,12 +22,24 @@ namespace LidarController.Tests
                 string.Concat(Enumerable.Repeat(" 0", 14)) + " 0 1388 " + n.ToString("X") +
                 string.Concat(Enumerable.Range(0, n).Select(i => " " + (1000 + i).ToString("X"))) + " \u0003");
 
-        static Lidar2DIOObject StartLms511(Func<bool> pause)
+        // The first connection answers with an error telegram, which the driver meets by closing it
+        // (firstClosed) and connecting again; the second closes mid-telegram; the third serves scans.
+        static Lidar2DIOObject StartLms511(Func<bool> pause, Action firstClosed)
         {
-            int frameId = 1;
+            int frameId = 1, connections = 0;
             var dev = Host.Device(0, s =>
             {
                 var buf = new byte[64];
+                int c = Interlocked.Increment(ref connections);
+                if (c < 3)
+                {
+                    s.Read(buf, 0, buf.Length);
+                    s.Write(Encoding.ASCII.GetBytes(c == 1 ? "\u0002sFA 5\u0003" : "\u0002sRA LMDscandata 0 1"));
+                    if (c == 2) { s.Close(); return; }
+                    s.ReadTimeout = 5000;
+                    if (s.Read(buf, 0, buf.Length) == 0) firstClosed();
+                    return;
+                }
                 while (s.Read(buf, 0, buf.Length) > 0)
                 {
                     while (pause()) Thread.Sleep(10);
@@ -41,9 +55,10 @@ namespace LidarController.Tests
         [Fact]
         public void Lms511ScanIsPublishedDrawnCapturedAndReplayed()
         {
-            bool pause = false;
-            var lidar = StartLms511(() => pause);
+            bool pause = false, firstClosed = false;
+            var lidar = StartLms511(() => pause, () => firstClosed = true);
             Host.WaitFor(() => lidar.getPoints() != "null");
+            Assert.True(firstClosed);
             var pts = JsonConvert.DeserializeObject<LidarPoint2D[]>(lidar.getPoints());
             Assert.Equal(30, pts.Length);
             Assert.Equal(1029, pts[29].d);
@@ -73,13 +88,20 @@ namespace LidarController.Tests
             pause = false;
 
             // The simulator replays the captured file, applying the angle and distance masks.
+            // A folder of three files is stepped through first, so the one-file folder starts past
+            // its end.
             var replayDir = Host.TempDir();
             File.Copy(file, Path.Combine(replayDir, Path.GetFileName(file)));
+            var longDir = Host.TempDir();
+            for (int i = 0; i < 3; i++) File.Copy(file, Path.Combine(longDir, i + ".lidar"));
             var sim = Host.Init<Lidar2DIOObject>("SimulateLidar2D");
             sim.setMask(0, 10);
             sim.setMaskDist(0, 1015);
             sim.OpenUI(new Terminal());
             var panel = Host.Get<Panel>(sim, "control");
+            panel.Folder = longDir;
+            panel.Press("init");
+            panel.Press("next");
             panel.Folder = replayDir;
             panel.Press("init");
             var replay = JsonConvert.DeserializeObject<LidarPoint2D[]>(sim.getPoints());

@@ -83,6 +83,57 @@ namespace LidarController.Tests
             simPanel.Folder = cap;
             foreach (var b in new[] { "init", "next", "next" }) simPanel.Press(b);
             Assert.Contains(Directory.GetFiles(cap), f => Lidar3DIOObject.Unzip(File.ReadAllBytes(f)).SequenceEqual(sim.get3DPoints()));
+            // prev right after reset goes back past the first file, and replay starts over there.
+            simPanel.Press("reset");
+            simPanel.Press("prev");
+            var first = Directory.GetFiles(cap).OrderBy(File.GetLastWriteTime).First();
+            Assert.Equal(Lidar3DIOObject.Unzip(File.ReadAllBytes(first)), sim.get3DPoints());
+        }
+
+        // A replayed frame whose points carry their time in milliseconds, five of them without a
+        // return (NaN distance), goes to PCD and to the ROS2 bag.
+        [Fact]
+        public void ReplayedFrameIsSavedToPcdAndBagWithPointTimes()
+        {
+            const long ms = 1700000000123;
+            var frame = Enumerable.Range(0, 25).Select(i => new LidarPoint3D { d = i < 5 ? float.NaN : 1000 + i, azimuth = i, timestamp = ms }).ToArray();
+            var replay = Host.TempDir();
+            File.WriteAllBytes(Path.Combine(replay, "Lidar-000001(1).lidarzip"), Lidar3DIOObject.Zip(LidarOutput3D.serialize(new LidarOutput3D { points = frame })));
+
+            var sim = Host.Init<Lidar3DIOObject>("SimulateLidar3D");
+            sim.OpenUI(new Terminal());
+            var panel = Host.Get<Panel>(sim, "control", typeof(Lidar3DIOObject));
+            string pcd = panel.Folder = Host.TempDir();
+            panel.Press("Select PCD Dir");
+            string bags = panel.Folder = Host.TempDir();
+            panel.Press("Select ros2bag Dir");
+            panel.Press("save PCD");
+            panel.Press("Record ROS2 Bag");
+            var simPanel = Host.Get<Panel>(sim, "panel");
+            simPanel.Folder = replay;
+            foreach (var b in new[] { "init", "next", "next" }) simPanel.Press(b); // the third frame is the first published
+            panel.Press("Record ROS2 Bag");
+
+            Host.WaitFor(() => Directory.GetFiles(pcd).Length == 1);
+            System.Threading.Thread.Sleep(300); // written on a pool task
+            var lines = File.ReadAllLines(Directory.GetFiles(pcd).Single());
+            Assert.Contains("WIDTH 20", lines);
+            Assert.Contains("POINTS 20", lines);
+            Assert.Equal(11 + 20, lines.Length);
+
+            var bag = Directory.GetDirectories(bags).Single();
+            using (var db = new SQLiteConnection("Data Source=" + Directory.GetFiles(bag, "*.db3").Single()))
+            {
+                db.Open();
+                using var cmd = new SQLiteCommand("SELECT timestamp, data FROM messages WHERE topic_id = 1", db);
+                using var row = cmd.ExecuteReader();
+                Assert.True(row.Read());
+                Assert.Equal(ms * 1000000, row.GetInt64(0)); // nanoseconds
+                var data = (byte[])row["data"];
+                // The points end 4 bytes before the message does, 32 bytes each, the time at 20 as FLOAT64.
+                Assert.Equal(ms, BitConverter.ToDouble(data, data.Length - 4 - 20 * 32 + 20));
+            }
+            Assert.Contains($"nanoseconds_since_epoch: {ms * 1000000}", File.ReadAllText(Path.Combine(bag, "metadata.yaml")));
         }
     }
 }

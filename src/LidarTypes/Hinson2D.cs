@@ -20,7 +20,7 @@ namespace LidarController.LidarTypes
 
 		public void Loop()
 		{
-			TcpClient client = new TcpClient(_ip, _port);
+			using TcpClient client = new TcpClient(_ip, _port);
 			NetworkStream ntStream = client.GetStream();
 			if (ntStream.CanWrite)
 			{
@@ -43,9 +43,7 @@ namespace LidarController.LidarTypes
 			while (true)
 			{
 				byte[] header = new byte[16];
-				int offset = 0;
-				while (offset != 16)
-					offset += ntStream.Read(header, offset, 16 - offset);
+				ntStream.ReadExactly(header, 0, 16);
 				if (header[0] != 'H' || header[1] != 'I' || header[2] != 'S' || header[3] != 'N')
 					throw new Exception("Bad header:" + String.Join(" ", header.Select(p => $"{p:X2}")));
 
@@ -74,9 +72,7 @@ namespace LidarController.LidarTypes
 
 				//Data zone
 				byte[] data = new byte[num * 4];
-				int offset2 = 0;
-				while (offset2 != num * 4)
-					offset2 += ntStream.Read(data, offset2, num * 4 - offset2);
+				ntStream.ReadExactly(data, 0, num * 4);
 
 				for (int i = 0; i < num; i++)
 				{

@@ -34,7 +34,7 @@ namespace LidarController.LidarTypes
 
 					Console.WriteLine("Start connect to LMS511");
 
-					TcpClient client = new TcpClient(ip, port);
+					using TcpClient client = new TcpClient(ip, port);
 
 					short prevFrameID = 0;
 
@@ -47,7 +47,11 @@ namespace LidarController.LidarTypes
 						stream.Write(cmd_buf, 0, cmd_buf.Length);
 						int rd = stream.Read(buf, 0, 10240);
 						while (buf[rd - 1] != 0x03)
-							rd += stream.Read(buf, rd, 10240 - rd);
+						{
+							int more = stream.Read(buf, rd, 10240 - rd);
+							if (more == 0) throw new Exception("telegram cut short");
+							rd += more;
+						}
 						string[] split = Encoding.ASCII.GetString(buf, 0, rd).Split(' ');
 
 

@@ -38,7 +38,7 @@ namespace LidarController.LidarTypes
         public void Start()
         {
             Console.WriteLine("LTME02 starting....");
-            TcpClient client = new TcpClient(IP, port);
+            using TcpClient client = new TcpClient(IP, port);
             NetworkStream ntStream = client.GetStream();
 
             if (ntStream.CanWrite)

@@ -40,7 +40,7 @@ namespace LidarController.LidarTypes
                 {
                     try
                     {
-                        TcpClient tcpClient = new TcpClient(IP, 7501);
+                        using TcpClient tcpClient = new TcpClient(IP, 7501);
                         var ns = tcpClient.GetStream();
                         var cfg = JsonConvert.DeserializeAnonymousType(sendOusterApiCmd("get_config_param active", ns), new { udp_port_lidar = 0, lidar_mode = "1024x10" });
                         port = cfg.udp_port_lidar;
@@ -50,8 +50,8 @@ namespace LidarController.LidarTypes
                         lidar_origin_to_beam_origin_mm = metaData.lidar_origin_to_beam_origin_mm;
                         beam_altitude_angles = metaData.beam_altitude_angles;
                         beam_azimuth_angles = metaData.beam_azimuth_angles;
-                        Start();
                         is3D = true;
+                        Start();
                     }
                     catch (Exception e)
                     {
@@ -66,7 +66,7 @@ namespace LidarController.LidarTypes
         public void Start()
         {
             Console.WriteLine($"Ouster udp reading starting...");
-            UdpClient pcapUdp = new UdpClient();
+            using UdpClient pcapUdp = new UdpClient();
             pcapUdp.Client.Bind(new IPEndPoint(IPAddress.Any, port));
             var anyIp = new IPEndPoint(IPAddress.Any, 0);
             Console.WriteLine($"Ouster starts streaming on port {port}");
@@ -133,7 +133,10 @@ namespace LidarController.LidarTypes
             byte[] sendBytes = Encoding.ASCII.GetBytes(what + "\n");
             ns.Write(sendBytes, 0, sendBytes.Length);
             var buf = new byte[9999];
-            var bytes = ns.Read(buf, 0, 9999);
+            // A reply ends with a newline and may come in several segments.
+            int bytes = 0, got;
+            do bytes += got = ns.Read(buf, bytes, 9999 - bytes);
+            while (got > 0 && buf[bytes - 1] != '\n');
             return Encoding.ASCII.GetString(buf, 0, bytes);
         }
     }

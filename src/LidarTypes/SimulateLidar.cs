@@ -25,7 +25,7 @@ namespace LidarController.LidarTypes
         }
         bool de(LidarPoint2D p)=>p.th>=angleStart&&p.th<=angleEnd;
         private async Task Loop(string IP){
-            var client=new System.Net.Sockets.UdpClient(25555);
+            using var client=new System.Net.Sockets.UdpClient(25555);
             Console.WriteLine($"issue send command to {IP}:{port}");
             client.Send(new byte[]{0xfa,0x5a,0xa5,0xaa,0x00,0x02,0x01,0x01},8,IP,port);
 
@@ -34,9 +34,8 @@ namespace LidarController.LidarTypes
             for(;;){
                 var receive=client.ReceiveAsync();
                 var del=new CancellationTokenSource();
-                if(await Task.WhenAny(receive,Task.Delay(1000,del.Token))!=receive){
+                while(await Task.WhenAny(receive,Task.Delay(1000,del.Token))!=receive){
                     Console.WriteLine("[sdkeli Lidar] Not receiving");
-                    continue;
                 }
                 del.Cancel();
                 var pck=await receive;
@@ -96,9 +95,8 @@ namespace LidarController.LidarTypes
                 try{
                     var receive=client.ReceiveAsync();
                     var del=new CancellationTokenSource();
-                    if(await Task.WhenAny(receive,Task.Delay(1000,del.Token))!=receive){
+                    while(await Task.WhenAny(receive,Task.Delay(1000,del.Token))!=receive){
                         Console.WriteLine("[Sicknano Lidar] Not receiving");
-                        continue;
                     }
                     del.Cancel();
                     var pck=await receive;
@@ -309,6 +307,7 @@ namespace LidarController.LidarTypes
                     catch
                     {
                         Console.WriteLine("[Siminics Lidar] Socket error....");
+                        client.BeginReceive(onReceive,null);
                     }
                 };
                 client.BeginReceive(onReceive,null);
@@ -349,7 +348,7 @@ namespace LidarController.LidarTypes
                     if (auto) openLidar();
                     Thread.Sleep(40);
                 }
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
 
         
@@ -406,11 +405,12 @@ namespace LidarController.LidarTypes
             base.CloseUI();
             control.Exit();
         }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private void openLidar()
         {
             if (fnlist == null) return;
             frame++;
-            if (fnlist.Length == frame || frame < 0) frame = 0;
+            if (fnlist.Length <= frame || frame < 0) frame = 0;
             fname = (fnlist[frame]);
             cachedLidar = File.ReadAllLines(fnlist[frame]).Select(s =>
             {

@@ -43,7 +43,7 @@ namespace LidarController.LidarTypes
             Console.WriteLine("WLR719 Lidar Starting...");
 
             //tcp connection
-            System.Net.Sockets.Socket cSocket = new System.Net.Sockets.Socket(
+            using System.Net.Sockets.Socket cSocket = new System.Net.Sockets.Socket(
                 System.Net.Sockets.AddressFamily.InterNetwork,
                 System.Net.Sockets.SocketType.Stream,
                 System.Net.Sockets.ProtocolType.Tcp);
@@ -54,9 +54,11 @@ namespace LidarController.LidarTypes
             byte[] rBuff = new byte[10 * 1024];
             while (true)
             {
-                // Only reads that return exactly 1225 bytes are decoded; any other read is dropped
-                // whole.
-                if (cSocket.Receive(rBuff) != 1225) continue;
+                // Reads until one whole 1225-byte packet is in; a closed connection throws, and the
+                // thread connects again.
+                for (int got = 0, n; got < 1225; got += n)
+                    if ((n = cSocket.Receive(rBuff, got, 1225 - got, System.Net.Sockets.SocketFlags.None)) == 0)
+                        throw new Exception("WLR719 closed the connection");
                 // Byte 18 is the sector index, and each sector spans 30 degrees in 0.1-degree
                 // steps, so sector 2, reading 5 gives th = 0.5 + 60 = 60.5.
                 int idx = rBuff[18];

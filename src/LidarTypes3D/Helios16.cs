@@ -58,7 +58,7 @@ namespace LidarController.LidarTypes3D
         public void Loop()
         {
             Console.WriteLine("RoboSense Helios 16 MSOP Starting...");
-            UdpClient msopPclient = new UdpClient();
+            using UdpClient msopPclient = new UdpClient();
             msopPclient.Client.Bind(new IPEndPoint(IPAddress.Any, _msopPort));
             IPEndPoint sendEndPoint = new IPEndPoint(IPAddress.Any, 0);
             Console.WriteLine(string.Format("RoboSense Helios 16 starts streaming on port {0}", _msopPort));
@@ -83,7 +83,7 @@ namespace LidarController.LidarTypes3D
 
                 // The first part is scaled up by 1000 and the second, from bytes 26–29, divided by
                 // 1000, so pTime can be compared directly with ScanInterval.
-                long pTime = (pck[22] * 256L * 256 * 256 * 256 + pck[22] * 256 * 256 * 256 + pck[23] * 256 * 256 + pck[24] * 256 + pck[25]) * 1000
+                long pTime = (pck[21] * 256L * 256 * 256 * 256 + pck[22] * 256 * 256 * 256 + pck[23] * 256 * 256 + pck[24] * 256 + pck[25]) * 1000
                     + (pck[26] * 256 * 256 * 256 + pck[27] * 256 * 256 + pck[28] * 256 + pck[29]) / 1000;
                 // Blocks start at byte 42 and are 100 bytes long: 2 flag bytes, 2 azimuth bytes
                 // and two sequences of 16 × 3 bytes, so the 12 blocks end at byte 1242.
@@ -152,7 +152,7 @@ namespace LidarController.LidarTypes3D
         void GetDeviceInfo()
         {
             Console.WriteLine("Helios 16 DIFOP Starting...");
-            UdpClient difoPclient = new UdpClient();
+            using UdpClient difoPclient = new UdpClient();
             difoPclient.Client.Bind(new IPEndPoint(IPAddress.Any, _difopPort));
             IPEndPoint sendEndPoint = new IPEndPoint(IPAddress.Any, 0);
             while (true)

@@ -67,6 +67,8 @@ namespace LidarController.LidarTypes3D
                     // Largest point count seen during the first frames; later frames are checked
                     // against it.
                     int maxvv = 0;
+                    // The speed recheck running now, if any; one runs at a time.
+                    Thread recheck = null;
                     // Called before the loop so ScanInterval is known when pscheckangle first
                     // runs; it blocks until a valid speed arrives.
                     ReadDifop();
@@ -136,9 +138,9 @@ namespace LidarController.LidarTypes3D
                                 }
                             }
                             idx += 2;
-                            // A sequence rejected by pscheckangle ends work on this block, and the
-                            // loop moves to the next block.
-                            if (!pscheckangle(ref lastFrame, ref pTime, ref ticLast, ref ticNew, ref newFrame, ref azimuth, ref target)) continue;
+                            // A sequence rejected by pscheckangle ends work on this block: idx skips
+                            // the block's unread sequences, and the loop moves to the next block.
+                            if (!pscheckangle(ref lastFrame, ref pTime, ref ticLast, ref ticNew, ref newFrame, ref azimuth, ref target)) { idx += 96; continue; }
                             pscloud(ref idx, ref pck, ref azimuth, ref target);
 
                             {
@@ -148,7 +150,7 @@ namespace LidarController.LidarTypes3D
                                 if (azimuth > 360) azimuth -= 360;
                             }
 
-                            if (!pscheckangle(ref lastFrame, ref pTime, ref ticLast, ref ticNew, ref newFrame, ref azimuth, ref target)) continue;
+                            if (!pscheckangle(ref lastFrame, ref pTime, ref ticLast, ref ticNew, ref newFrame, ref azimuth, ref target)) { idx += 48; continue; }
                             pscloud(ref idx, ref pck, ref azimuth, ref target);
                         } //12 data per package
 
@@ -187,10 +189,11 @@ namespace LidarController.LidarTypes3D
 
                             ticLast = ticNew;
                             // Because scanC can jump by more than one, some multiples of 10 are
-                            // passed over and no recheck runs for them. The recheck thread shares
-                            // difoPclient with this method.
-                            if (scanC % 10 == 0)  //recheck
-                                new Thread(ReadDifop).Start();
+                            // passed over and no recheck runs for them, nor while one still waits.
+                            // The recheck thread shares difoPclient with this method, and ends when
+                            // this method closes it.
+                            if (scanC % 10 == 0 && recheck?.IsAlive != true)  //recheck
+                                (recheck = new Thread(() => { try { ReadDifop(); } catch (Exception e) { Console.WriteLine("LeishenC16 DIFOP recheck ended: " + e.Message); } })).Start();
                         }
                     }
 

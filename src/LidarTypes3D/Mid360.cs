@@ -39,7 +39,7 @@ namespace LidarController.LidarTypes3D
         {
             Console.WriteLine("Listen to mid360 point cloud, lidarIp:" + lidarIp);
             //Receive point cloud data.
-            UdpClient lidarRecPointsUdpClient = new UdpClient();
+            using UdpClient lidarRecPointsUdpClient = new UdpClient();
             // Listens on the given local address; the sender is checked against lidarIp for each
             // packet below.
             lidarRecPointsUdpClient.Client.Bind(new System.Net.IPEndPoint(IPAddress.Parse(computerIp), 56301)); //56301 PointDataPort

@@ -95,7 +95,7 @@ namespace LidarController.LidarTypes3D
         	t.host = this;
             Console.WriteLine("RSLidar16 MSOP Starting...");
 
-            UdpClient udpClient = new UdpClient();
+            using UdpClient udpClient = new UdpClient();
             udpClient.Client.Bind(new IPEndPoint(IPAddress.Any, msopPort));
             IPEndPoint remoteIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
             Console.WriteLine($"RSLidar16 starts streaming on port {msopPort}");
@@ -205,7 +205,7 @@ namespace LidarController.LidarTypes3D
         {
             Console.WriteLine("RSLidar16 DIFOP Starting...");
 
-            UdpClient udpClient = new UdpClient();
+            using UdpClient udpClient = new UdpClient();
             udpClient.Client.Bind(new IPEndPoint(IPAddress.Any, difopPort));
             IPEndPoint remoteIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
             // Blocks until a packet arrives from targetIP, then reads it once and leaves the loop.

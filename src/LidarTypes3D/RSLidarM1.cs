@@ -72,7 +72,7 @@ namespace LidarController.LidarTypes3D
         {
             Console.WriteLine("RSLidarM1 MSOP Starting...");
 
-            UdpClient udpClient = new UdpClient();
+            using UdpClient udpClient = new UdpClient();
             udpClient.Client.Bind(new IPEndPoint(IPAddress.Any, msopPort));
             IPEndPoint remoteIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
             int maxInterval = int.MaxValue;
@@ -96,13 +96,8 @@ namespace LidarController.LidarTypes3D
                     // 630.
                     if (thisSn != sn + 1 && sn != 630) Console.WriteLine($"generator: {sn} - {thisSn}");
 
-                    cache.Add(new PacketCacheItem()
-                    {
-                        data = receiveBytes,
-                        serialNumber = thisSn
-                    });
-                    // A jump of more than 500 marks the start of a new sequence. The list handed
-                    // on already contains the packet that caused the jump.
+                    // A jump of more than 500 marks the start of a new sequence. The list is
+                    // handed on before the packet that caused the jump, which opens the next one.
                     if (Math.Abs(thisSn - sn) > 500)
                     {
                         toProcess = cache;
@@ -112,6 +107,11 @@ namespace LidarController.LidarTypes3D
                         }
                         cache = new List<PacketCacheItem>();
                     }
+                    cache.Add(new PacketCacheItem()
+                    {
+                        data = receiveBytes,
+                        serialNumber = thisSn
+                    });
 
                     sn = thisSn;
 

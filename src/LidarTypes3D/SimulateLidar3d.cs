@@ -42,7 +42,7 @@ namespace LidarController.LidarTypes3D
                     if (auto) OpenLidar();
                     Thread.Sleep(sleepTime);
                 }
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
         Panel panel = null;
         
@@ -104,12 +104,13 @@ namespace LidarController.LidarTypes3D
             base.CloseUI();
             panel.Exit();
         }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private void OpenLidar()
         {
             if (fnlist == null || fnlist.Length == 0) return;
-            // Past the last file, replay wraps to index 0 when cycle is set; otherwise nothing is
-            // loaded.
-            if (fnlist.Length <= frame)
+            // Past the last file, or before the first, replay wraps to index 0 when cycle is set;
+            // otherwise nothing is loaded.
+            if (fnlist.Length <= frame || frame < 0)
             {
                 if (!cycle) return;
                 frame = 0;

@@ -142,7 +142,8 @@ namespace LidarController.LidarTypes3D
             _hostIpAddr = IPAddress.Parse(_hostIp);
             _host = new IPEndPoint(_hostIpAddr, _hostPort);
             // Receive replaces _device with each packet's sender. Packets are filtered by length
-            // and header, not by address.
+            // and header, not by address. A client left by an earlier loop is closed first.
+            _localclient?.Dispose();
             _localclient = new UdpClient(_host); //设置本机IP和端口号 
 
             Console.WriteLine($"[WLR720Lidar16C]WLR720Lidar16 starts streaming on port {_devicePort}");
@@ -274,7 +275,9 @@ namespace LidarController.LidarTypes3D
             _device = new IPEndPoint(_deviceIpAddr, _devicePort);
             _hostIpAddr = IPAddress.Parse(_hostIp);
             _host = new IPEndPoint(_hostIpAddr, _hostPort);
-            // Binding to the host endpoint again on each retry needs that port to be free.
+            // Binding to the host endpoint again on each retry needs that port to be free, so a
+            // client left by an earlier loop is closed first.
+            _localclient?.Dispose();
             _localclient = new UdpClient(_host); //设置本机IP和端口号 
 
             Console.WriteLine($"WLR720Lidar16 starts streaming on port {_devicePort}");
