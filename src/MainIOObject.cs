@@ -18,12 +18,10 @@ namespace LidarController
         {
             Console.WriteLine($"[Lidar] init");
 
-            var lidarList1 = new List<Func<Type>>();
-            var lidarList2 = new List<string>();
-            var ou = Assembly.GetExecutingAssembly().GetTypes();
-            var lidarTypes = ou.Where(t => (t.FullName.Contains("LidarTypes") || t.FullName.Contains("LidarTypes3D")) && !t.FullName.Contains("+"));
-            LidarTypes = lidarList1.Concat(lidarTypes.Select(e => (Func<Type>)(() => e))).ToArray();
-            availableLidarTypes = lidarList2.Concat(lidarTypes.Select(t => t.Name)).ToArray();
+            var types = Assembly.GetExecutingAssembly().GetTypes();
+            var lidarTypes = types.Where(t => (t.FullName.Contains("LidarTypes") || t.FullName.Contains("LidarTypes3D")) && !t.FullName.Contains("+"));
+            LidarTypes = lidarTypes.Select(e => (Func<Type>)(() => e)).ToArray();
+            availableLidarTypes = lidarTypes.Select(t => t.Name).ToArray();
         }
 
         [Category("Module"), Description("Available Lidar Types for 'init' command")]
