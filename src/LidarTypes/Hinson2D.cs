@@ -32,8 +32,6 @@ namespace LidarController.LidarTypes
 			int counted = 0;
 			float th = 0;
 			bool syncing = true;
-			float resolution = 0;
-			short circlecount = 0;
 
 
 

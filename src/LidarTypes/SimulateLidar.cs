@@ -88,7 +88,6 @@ namespace LidarController.LidarTypes
         public void Start(int port){
             new Thread(async ()=>{
             var client=new System.Net.Sockets.UdpClient(port);
-            List<byte> tmpBytes=new List<byte>();
             byte[] nowBytes=null;
             byte[] nextBytes=null;
             for(;;){

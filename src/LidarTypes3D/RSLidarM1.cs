@@ -75,7 +75,6 @@ namespace LidarController.LidarTypes3D
             using UdpClient udpClient = new UdpClient();
             udpClient.Client.Bind(new IPEndPoint(IPAddress.Any, msopPort));
             IPEndPoint remoteIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
-            int maxInterval = int.MaxValue;
 
             Console.WriteLine($"RSLidarM1 starts streaming on port {msopPort}");
 
