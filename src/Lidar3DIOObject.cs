@@ -822,7 +822,7 @@ namespace LidarController
 
                 // Before point_step the stream is padded to a 4-byte boundary counted from the
                 // stream start, which includes the 4-byte encapsulation header.
-                bw.Write((uint)32); // point_step = 32 bytes
+                bw.Write((uint)pointStep); // point_step
                 // With height 1 the single row holds every point, so row_step equals data_size.
                 bw.Write((uint)totalDataSize); // row_step
                 bw.Write((uint)totalDataSize); // data_size

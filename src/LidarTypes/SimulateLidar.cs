@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Medulla;
 using Medulla.Types;
 using FundamentalLib.Utilities;
-using ExceptionExtension = FundamentalLib.Utilities.ExceptionExtension;
 
 namespace LidarController.LidarTypes
 {
@@ -365,9 +364,7 @@ namespace LidarController.LidarTypes
                         if (pb.SelectFolder("Select the folder containing lidar2d data.", out var d))
                         {
                             var fs = Directory.GetFiles(d).Select(fn => new { fn, d = File.GetLastWriteTime(fn) }).OrderBy(p => p.d);
-                            var cachedItems = fs.ToArray();
-                            var sortedItems = cachedItems.Select(pck => pck.fn).ToArray();
-                            fnlist = (sortedItems);
+                            fnlist = fs.Select(p => p.fn).ToArray();
                             openLidar();
                         }
 
@@ -410,7 +407,7 @@ namespace LidarController.LidarTypes
             if (fnlist == null) return;
             frame++;
             if (fnlist.Length <= frame || frame < 0) frame = 0;
-            fname = (fnlist[frame]);
+            fname = fnlist[frame];
             cachedLidar = File.ReadAllLines(fnlist[frame]).Select(s =>
             {
                 try

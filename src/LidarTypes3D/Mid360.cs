@@ -105,8 +105,7 @@ namespace LidarController.LidarTypes3D
                     {
                         // judge sets target for each point, but lidarTic is the same for the whole
                         // packet, so all kept points of a packet land in one list.
-                        var ok = judge();
-                        if (!ok) continue;
+                        if (!judge()) continue;
                         target.Add(pp);
                     }
                 }
@@ -323,9 +322,8 @@ namespace LidarController.LidarTypes3D
                     }
                 }
             });
-            Thread th2 = th;
-            th2.Name = "Livox_" + lidarip;
-            th2.Start();
+            th.Name = "Livox_" + lidarip;
+            th.Start();
         }
     }
 }

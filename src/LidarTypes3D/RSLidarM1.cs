@@ -83,7 +83,7 @@ namespace LidarController.LidarTypes3D
             while (true)
             {
                 var receiveBytes = udpClient.Receive(ref remoteIpEndPoint);
-                if (remoteIpEndPoint.Address.ToString() == targetIP && receiveBytes.Length == 1210)
+                if (remoteIpEndPoint.Address.ToString() == targetIP && receiveBytes.Length == PckLen)
                 {
                     Array.Reverse(receiveBytes);
                     // In the reversed 1210-byte array, index 1204 holds original byte 5 and index
@@ -140,14 +140,14 @@ namespace LidarController.LidarTypes3D
                     int blockOff = 32 + i * 47 + 2;
                     for (int j = 0; j < 5; j++)
                     {
-                        int byteOff = blockOff + j * 9; ;
+                        int byteOff = blockOff + j * 9;
 
                         // Since reversed index x holds original byte 1209 - x, index 1208 - b
                         // reads original bytes b and b+1 as big-endian. So distance is at b,
                         // vertical at b+2, horizontal at b+4 and intensity at b+6.
                         ushort dis = BitConverter.ToUInt16(p.data, 1208 - byteOff);
-                        ushort vert = BitConverter.ToUInt16(p.data, 1208 - (byteOff + 2)); ;
-                        ushort horz = BitConverter.ToUInt16(p.data, 1208 - (byteOff + 4)); ;
+                        ushort vert = BitConverter.ToUInt16(p.data, 1208 - (byteOff + 2));
+                        ushort horz = BitConverter.ToUInt16(p.data, 1208 - (byteOff + 4));
                         byte intensity = p.data[1208 - (byteOff + 5)];
 
                         // Points beyond the buffer's capacity are dropped.

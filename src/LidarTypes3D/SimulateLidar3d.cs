@@ -59,13 +59,9 @@ namespace LidarController.LidarTypes3D
                     {
                         if (pb.SelectFolder("Select the folder containing lidar2d data.", out string path))
                         {
-                            var fnlist1 = Directory.GetFiles(path);
-
                             // Sorts the files by last write time, so the files' modification times
                             // set the playback order.
-                            var pcks = fnlist1.Select(fn => new { fn, d = File.GetLastWriteTime(fn) }).OrderBy(p => p.d).ToArray();
-
-                            fnlist = pcks.Select(pck => pck.fn).ToArray();
+                            fnlist = Directory.GetFiles(path).Select(fn => new { fn, d = File.GetLastWriteTime(fn) }).OrderBy(p => p.d).Select(p => p.fn).ToArray();
                             OpenLidar();
                         }
                     }
