@@ -24,8 +24,8 @@ namespace LidarController.LidarTypes
 			NetworkStream ntStream = client.GetStream();
 			if (ntStream.CanWrite)
 			{
-				byte[] arregloBytes = { 0x52, 0x41, 0x75, 0x74, 0x6F, 0x01, 0x87, 0x80 };
-				ntStream.Write(arregloBytes, 0, arregloBytes.Length);
+				byte[] command = { 0x52, 0x41, 0x75, 0x74, 0x6F, 0x01, 0x87, 0x80 };
+				ntStream.Write(command, 0, command.Length);
 			}
 			var buffer = new List<LidarPoint2D>();
 			Console.WriteLine($"Hinson 2d lidar Start streaming on port {_port}");
@@ -35,7 +35,7 @@ namespace LidarController.LidarTypes
 
 
 
-			DateTime numberSeven = DateTime.Now;
+			DateTime firstFrameTime = DateTime.Now;
 			DateTime now = DateTime.Now;
 
 			while (true)
@@ -100,12 +100,12 @@ namespace LidarController.LidarTypes
 
 					if (frame == 1)
 					{
-						numberSeven = DateTime.Now;
+						firstFrameTime = DateTime.Now;
 
 					}
 					else if (frame == 11)
 					{
-						loopTimeMs = (DateTime.Now - numberSeven).TotalMilliseconds / 10.0;
+						loopTimeMs = (DateTime.Now - firstFrameTime).TotalMilliseconds / 10.0;
 					}
 					else if (loopTimeMs > 0)
 					{
@@ -126,8 +126,8 @@ namespace LidarController.LidarTypes
 			NetworkStream ntStream = client.GetStream();
 			if (ntStream.CanWrite)
 			{
-				byte[] arregloBytes = { 0x52, 0x41, 0x75, 0x74, 0x6F, 0x00, 0x46, 0x40 };
-				ntStream.Write(arregloBytes, 0, arregloBytes.Length);
+				byte[] command = { 0x52, 0x41, 0x75, 0x74, 0x6F, 0x00, 0x46, 0x40 };
+				ntStream.Write(command, 0, command.Length);
 			}
 		}
 

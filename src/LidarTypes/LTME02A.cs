@@ -50,10 +50,10 @@ namespace LidarController.LidarTypes
                 Console.WriteLine("Sent ....");
             }
 
-            var lst1 = new List<LidarPoint2D>();
-            var lst2 = new List<float>();
-            var lst3 = new List<int>();
-            var lst4 = new List<float>();
+            var points = new List<LidarPoint2D>();
+            var angles = new List<float>();
+            var distances = new List<int>();
+            var intensities = new List<float>();
 
             DateTime now = DateTime.Now;
 
@@ -62,27 +62,27 @@ namespace LidarController.LidarTypes
                 while (true)
                 {
                     string jsonMsg = reader.ReadLine();
-                    ScanDataJson Jsons = JsonConvert.DeserializeObject<ScanDataJson>(jsonMsg);
+                    ScanDataJson scan = JsonConvert.DeserializeObject<ScanDataJson>(jsonMsg);
 
-                    if (Jsons.Method == null)
+                    if (scan.Method == null)
                     {
                         continue;
                     }
 
-                    var block = Jsons.Params.block;
+                    var block = scan.Params.block;
 
                     if (block == 0)
                     {
-                        for (int i = 0; i < lst2.Count; i++)
+                        for (int i = 0; i < angles.Count; i++)
                         {
-                            lst1.Add(new LidarPoint2D() { th = lst2[i], d = lst3[i], intensity = lst4[i] / ReflexRange });
+                            points.Add(new LidarPoint2D() { th = angles[i], d = distances[i], intensity = intensities[i] / ReflexRange });
                         }
 
-                        cachedLidar = lst1.ToArray();
-                        lst1 = new List<LidarPoint2D>();
-                        lst2 = new List<float>();
-                        lst3 = new List<int>();
-                        lst4 = new List<float>();
+                        cachedLidar = points.ToArray();
+                        points = new List<LidarPoint2D>();
+                        angles = new List<float>();
+                        distances = new List<int>();
+                        intensities = new List<float>();
 
                         frame++;
                         interval = (DateTime.Now - now).TotalMilliseconds;
@@ -90,64 +90,64 @@ namespace LidarController.LidarTypes
                         output();
                     }
 
-                    var raw1 = Convert.FromBase64String(Jsons.Params.layers[0].ranges);
-                    var raw2 = Convert.FromBase64String(Jsons.Params.layers[0].intensities);
+                    var rawRanges = Convert.FromBase64String(scan.Params.layers[0].ranges);
+                    var rawIntensities = Convert.FromBase64String(scan.Params.layers[0].intensities);
 
                     float offset = 0;
-                    float beam = 33.75f;
+                    float blockEnd = 33.75f;
 
                     if (block == 1)
                     {
                         offset = 33.75f;
-                        beam = 67.5f;
+                        blockEnd = 67.5f;
                     }
 
                     if (block == 2)
                     {
                         offset = 67.5f;
-                        beam = 101.25f;
+                        blockEnd = 101.25f;
                     }
 
                     if (block == 3)
                     {
                         offset = 101.25f;
-                        beam = 135f;
+                        blockEnd = 135f;
                     }
 
                     if (block == 4)
                     {
                         offset = 135f;
-                        beam = 168.75f;
+                        blockEnd = 168.75f;
                     }
 
                     if (block == 5)
                     {
                         offset = 168.75f;
-                        beam = 202.5f;
+                        blockEnd = 202.5f;
                     }
 
                     if (block == 6)
                     {
                         offset = 202.5f;
-                        beam = 236.25f;
+                        blockEnd = 236.25f;
                     }
 
                     if (block == 7)
                     {
                         offset = 236.25f;
-                        beam = 270f;
+                        blockEnd = 270f;
                     }
 
-                    for (int i = 0; i < raw2.Length; i++)
+                    for (int i = 0; i < rawIntensities.Length; i++)
                     {
-                        var angle = offset + ((beam - offset) / (raw2.Length - 1)) * i;
+                        var angle = offset + ((blockEnd - offset) / (rawIntensities.Length - 1)) * i;
 
-                        var dist = BitConverter.ToUInt16(raw1, i * 2);
-                        var inte = raw2[i]; // intensity
+                        var dist = BitConverter.ToUInt16(rawRanges, i * 2);
+                        var inte = rawIntensities[i]; // intensity
 
-                        lst2.Add(angle);
-                        lst3.Add(dist);
-                        lst4.Add(inte);
+                        angles.Add(angle);
+                        distances.Add(dist);
+                        intensities.Add(inte);
                     }
                 }
             }

@@ -66,8 +66,8 @@ namespace LidarController.LidarTypes
         public void Start()
         {
             Console.WriteLine($"Ouster udp reading starting...");
-            using UdpClient pcapUdp = new UdpClient();
-            pcapUdp.Client.Bind(new IPEndPoint(IPAddress.Any, port));
+            using UdpClient udpClient = new UdpClient();
+            udpClient.Client.Bind(new IPEndPoint(IPAddress.Any, port));
             var anyIp = new IPEndPoint(IPAddress.Any, 0);
             Console.WriteLine($"Ouster starts streaming on port {port}");
 
@@ -79,7 +79,7 @@ namespace LidarController.LidarTypes
             float progression = 0;
             while (true)
             {
-                var pck = pcapUdp.Receive(ref anyIp);
+                var pck = udpClient.Receive(ref anyIp);
                 for (var i = 0; i < 16; i++)
                 {
                     var st = i * (16 + 12 * beam_altitude_angles.Length + 4);

@@ -18,30 +18,30 @@ namespace LidarController.LidarTypes
         const int sampleN = 811;
         public sdkeli(string IP){
             //for reconnecting if exception happened;
-            Action quine = null;
-            quine=()=>Loop(IP).ContinueWith(p=>{System.Threading.Thread.Sleep(1000);Console.WriteLine("Restart loop of sdkeli-"+Name);quine();});
-            quine();
+            Action restart = null;
+            restart=()=>Loop(IP).ContinueWith(p=>{System.Threading.Thread.Sleep(1000);Console.WriteLine("Restart loop of sdkeli-"+Name);restart();});
+            restart();
         }
-        bool de(LidarPoint2D p)=>p.th>=angleStart&&p.th<=angleEnd;
+        bool inMask(LidarPoint2D p)=>p.th>=angleStart&&p.th<=angleEnd;
         private async Task Loop(string IP){
             using var client=new System.Net.Sockets.UdpClient(25555);
             Console.WriteLine($"issue send command to {IP}:{port}");
             client.Send(new byte[]{0xfa,0x5a,0xa5,0xaa,0x00,0x02,0x01,0x01},8,IP,port);
 
-            int f0=0;
+            int parts=0;
             LidarPoint2D[] ps=new LidarPoint2D[sampleN];
             for(;;){
                 var receive=client.ReceiveAsync();
-                var del=new CancellationTokenSource();
-                while(await Task.WhenAny(receive,Task.Delay(1000,del.Token))!=receive){
+                var delay=new CancellationTokenSource();
+                while(await Task.WhenAny(receive,Task.Delay(1000,delay.Token))!=receive){
                     Console.WriteLine("[sdkeli Lidar] Not receiving");
                 }
-                del.Cancel();
+                delay.Cancel();
                 var pck=await receive;
                 var bs=pck.Buffer;
                 var thisC=(bs[8]<<8)+bs[9];
                 if(scanC!=thisC){
-                    f0=0;
+                    parts=0;
                     ps=new LidarPoint2D[sampleN];
                     for(int j=0;j<sampleN;j++){
                         ps[j]=new LidarPoint2D();
@@ -62,8 +62,8 @@ namespace LidarController.LidarTypes
                     for(int j=0;j<270;j++)ps[j+541].intensity=(bs[s+j*2]<<8)+bs[s+j*2+1];
                 }
                 ///must get 4 partitioned info then construct a lidar cloud
-                f0++;
-                if(f0==4){
+                parts++;
+                if(parts==4){
                     maxIntensity=0;
                     for(int j=0;j<sampleN;j++){
                         if(ps[j].d>30000)ps[j].d=0;
@@ -92,11 +92,11 @@ namespace LidarController.LidarTypes
             for(;;){
                 try{
                     var receive=client.ReceiveAsync();
-                    var del=new CancellationTokenSource();
-                    while(await Task.WhenAny(receive,Task.Delay(1000,del.Token))!=receive){
+                    var delay=new CancellationTokenSource();
+                    while(await Task.WhenAny(receive,Task.Delay(1000,delay.Token))!=receive){
                         Console.WriteLine("[Sicknano Lidar] Not receiving");
                     }
-                    del.Cancel();
+                    delay.Cancel();
                     var pck=await receive;
                     var buffer=pck.Buffer;
                     totalLen=BitConverter.ToInt32(buffer,8);
@@ -145,15 +145,15 @@ namespace LidarController.LidarTypes
         }
         
         void Process(byte[] pck){
-            var c0=BitConverter.ToInt32(pck,20);
-            if(c0==0)
+            var thisScanC=BitConverter.ToInt32(pck,20);
+            if(thisScanC==0)
             {
-                Console.WriteLine($"This scan c={c0}, skip...");
+                Console.WriteLine($"This scan c={thisScanC}, skip...");
                 return;
             }
             ///if new 
-            if(scanC!=c0){
-                scanC=c0;
+            if(scanC!=thisScanC){
+                scanC=thisScanC;
                 cachedLidar=tmpCloud.ToArray();
                 tmpCloud=new List<LidarPoint2D>();
                 frame++;
@@ -229,7 +229,7 @@ namespace LidarController.LidarTypes
         public void Start(string IP, int remotePort = 2368)
         {
             var lastPos = 999999d;
-            float mi = 9999;
+            float peakIntensity = 9999;
             var sw = new Stopwatch();
             sw.Start();
             
@@ -239,7 +239,7 @@ namespace LidarController.LidarTypes
                 var client = new System.Net.Sockets.UdpClient(remotePort);
                 List<LidarPoint2D> cloud = new List<LidarPoint2D>();
                 var start =sw.ElapsedMilliseconds;
-                mi=0;
+                peakIntensity=0;
                 var lastRecv=DateTime.MinValue;
                 AsyncCallback onReceive = null;
                 onReceive = ar => {
@@ -253,7 +253,7 @@ namespace LidarController.LidarTypes
                         {
                             float distance = ((ushort)(buffer[i * 10 + 4] | buffer[i * 10 + 5] << 8)) * 2;
                             float intensity = buffer[i * 10 + 6];
-                            if (intensity > mi) mi = intensity;
+                            if (intensity > peakIntensity) peakIntensity = intensity;
                             float yaw = ((ushort)(buffer[i * 10 + 2] | buffer[i * 10 + 3] << 8))/100f;
                             if(yaw>=angleStart && yaw<=angleEnd)
                             cloud.Add(new LidarPoint2D() { 
@@ -262,7 +262,7 @@ namespace LidarController.LidarTypes
 
                             distance = ((ushort)(buffer[i * 10 + 7] | buffer[i * 10 + 8] << 8)) * 2;
                             intensity = buffer[i * 10 + 9];
-                            if (intensity > mi) mi = intensity;
+                            if (intensity > peakIntensity) peakIntensity = intensity;
                             yaw = yaw+angleInterval;
                             if(yaw>=angleStart && yaw<=angleEnd)
                             cloud.Add(new LidarPoint2D()
@@ -288,7 +288,7 @@ namespace LidarController.LidarTypes
                                     interval = curTick;
                                 }
                                 start = sw.ElapsedMilliseconds;
-                                maxIntensity =mi ;mi =0;
+                                maxIntensity =peakIntensity ;peakIntensity =0;
                                 output();
                                 if (capturing)
                                     File.WriteAllLines($"{fname}/Lidar-{frame}.lidar",cachedLidar.Select(d=>$"{d.d},{d.th},{d.intensity}"));
