@@ -58,8 +58,8 @@ namespace LidarController.LidarTypes3D
         public void Loop()
         {
             Console.WriteLine("RoboSense Helios 16 MSOP Starting...");
-            using UdpClient msopPclient = new UdpClient();
-            msopPclient.Client.Bind(new IPEndPoint(IPAddress.Any, _msopPort));
+            using UdpClient msopClient = new UdpClient();
+            msopClient.Client.Bind(new IPEndPoint(IPAddress.Any, _msopPort));
             IPEndPoint sendEndPoint = new IPEndPoint(IPAddress.Any, 0);
             Console.WriteLine(string.Format("RoboSense Helios 16 starts streaming on port {0}", _msopPort));
 
@@ -73,7 +73,7 @@ namespace LidarController.LidarTypes3D
 
             while (true)
             {
-                byte[] pck = msopPclient.Receive(ref sendEndPoint);
+                byte[] pck = msopClient.Receive(ref sendEndPoint);
                 // Packets from any other host or of any other length are logged and skipped.
                 if (sendEndPoint.Address.ToString() != _targetIp || pck.Length != 1248)
                 {
@@ -152,12 +152,12 @@ namespace LidarController.LidarTypes3D
         void GetDeviceInfo()
         {
             Console.WriteLine("Helios 16 DIFOP Starting...");
-            using UdpClient difoPclient = new UdpClient();
-            difoPclient.Client.Bind(new IPEndPoint(IPAddress.Any, _difopPort));
+            using UdpClient difopClient = new UdpClient();
+            difopClient.Client.Bind(new IPEndPoint(IPAddress.Any, _difopPort));
             IPEndPoint sendEndPoint = new IPEndPoint(IPAddress.Any, 0);
             while (true)
             {
-                byte[] b = difoPclient.Receive(ref sendEndPoint);
+                byte[] b = difopClient.Receive(ref sendEndPoint);
                 if (sendEndPoint.Address.ToString() != _targetIp)
                 {
                     Console.WriteLine("Wrong IP! Trying agian...");

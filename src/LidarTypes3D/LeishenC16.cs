@@ -52,21 +52,21 @@ namespace LidarController.LidarTypes3D
         private void Loop()
         {
             Console.WriteLine("LeishenC16 MSOP Starting...");
-            using (UdpClient msopPclient = new UdpClient())
+            using (UdpClient msopClient = new UdpClient())
             {
-                msopPclient.Client.Bind(new IPEndPoint(IPAddress.Any, MsopPort));
+                msopClient.Client.Bind(new IPEndPoint(IPAddress.Any, MsopPort));
                 // These endpoints are only placeholders; Receive overwrites them with each
                 // sender's address.
                 IPEndPoint sendEndPoint = new IPEndPoint(IPAddress.Any, DifopPort);
                 Console.WriteLine(string.Format("LeishenC16 starts streaming on port {0}", MsopPort));
                 Console.WriteLine("LeishenC16 DIFOP Starting...");
-                using (UdpClient difoPclient = new UdpClient())
+                using (UdpClient difopClient = new UdpClient())
                 {
-                    difoPclient.Client.Bind(new IPEndPoint(IPAddress.Any, DifopPort));
-                    IPEndPoint difoPsendEndPoint = new IPEndPoint(IPAddress.Any, MsopPort);
+                    difopClient.Client.Bind(new IPEndPoint(IPAddress.Any, DifopPort));
+                    IPEndPoint difopSendEndPoint = new IPEndPoint(IPAddress.Any, MsopPort);
                     // Largest point count seen during the first frames; later frames are checked
                     // against it.
-                    int maxvv = 0;
+                    int maxPoints = 0;
                     // The speed recheck running now, if any; one runs at a time.
                     Thread recheck = null;
                     // Called before the loop so ScanInterval is known when pscheckangle first
@@ -83,7 +83,7 @@ namespace LidarController.LidarTypes3D
 
                     while (true)
                     {
-                        byte[] pck = msopPclient.Receive(ref sendEndPoint);
+                        byte[] pck = msopClient.Receive(ref sendEndPoint);
                         if (sendEndPoint.Address.ToString() != _targetIp || pck.Length != 1212)
                         {
                             Console.WriteLine("Invalid UDP package received!");
@@ -119,7 +119,7 @@ namespace LidarController.LidarTypes3D
                         // Blocks start at byte 0 here and are 100 bytes each, so the 12 blocks
                         // fill bytes 0–1199 ahead of the timestamp.
                         int idx = 0;
-                        float th1 = 0;
+                        float azimuthStep = 0;
                         for (int I = 0; I < 12; I++)
                         {
                             idx += 2;
@@ -127,14 +127,14 @@ namespace LidarController.LidarTypes3D
                             float azimuth;
                             {
                                 // Azimuth is little-endian in hundredths of a degree: bytes 0x50,
-                                // 0x46 give 0x4650 = 18000, so 180.00. The last block keeps th1
-                                // from the block before.
+                                // 0x46 give 0x4650 = 18000, so 180.00. The last block keeps
+                                // azimuthStep from the block before.
                                 azimuth = ((pck[idx + 1] * 256 + pck[idx]) * 0.01f);
 
                                 if (idx + 100 < 1200)
                                 {
                                     float azimuth_n = ((pck[idx + 100 + 1] * 256 + pck[idx + 100]) * 0.01f);
-                                    th1 = ThDiff(azimuth_n, azimuth);
+                                    azimuthStep = ThDiff(azimuth_n, azimuth);
                                 }
                             }
                             idx += 2;
@@ -146,7 +146,7 @@ namespace LidarController.LidarTypes3D
                             {
                                 // The second sequence is stamped half a block step later and
                                 // wrapped back below 360.
-                                azimuth += th1 / 2;
+                                azimuth += azimuthStep / 2;
                                 if (azimuth > 360) azimuth -= 360;
                             }
 
@@ -167,14 +167,14 @@ namespace LidarController.LidarTypes3D
                             frame++;
                             cachedLidar = lastFrame.ToArray();
                             maxIntensity = 0;
-                            // Frames 1–9 only set the baseline maxvv and are not published. After
-                            // that, a frame goes out only with more than 80% of maxvv points, so a
-                            // baseline of 28 800 needs over 23 040.
+                            // Frames 1–9 only set the baseline maxPoints and are not published.
+                            // After that, a frame goes out only with more than 80% of maxPoints, so
+                            // a baseline of 28 800 needs over 23 040.
                             if (frame < 10)
-                                maxvv = Math.Max(maxvv, cachedLidar.Length);
+                                maxPoints = Math.Max(maxPoints, cachedLidar.Length);
                             else
                             {
-                                if (maxvv * 0.8 < cachedLidar.Length)
+                                if (maxPoints * 0.8 < cachedLidar.Length)
                                     Output();
                                 else
                                     DLog.Log($"bad length or corrupted packet, only {cachedLidar.Length} points");
@@ -190,14 +190,14 @@ namespace LidarController.LidarTypes3D
                             ticLast = ticNew;
                             // Because scanC can jump by more than one, some multiples of 10 are
                             // passed over and no recheck runs for them, nor while one still waits.
-                            // The recheck thread shares difoPclient with this method, and ends when
+                            // The recheck thread shares difopClient with this method, and ends when
                             // this method closes it.
                             if (scanC % 10 == 0 && recheck?.IsAlive != true)  //recheck
                                 (recheck = new Thread(() => { try { ReadDifop(); } catch (Exception e) { Console.WriteLine("LeishenC16 DIFOP recheck ended: " + e.Message); } })).Start();
                         }
                     }
 
-                    // Local function that captures difoPclient. It loops until a packet from the
+                    // Local function that captures difopClient. It loops until a packet from the
                     // target carries a speed of at least 10 rpm, then sets ScanInterval in
                     // milliseconds, so 600 rpm gives 100. Lower speeds are logged and the next
                     // packet awaited.
@@ -205,13 +205,13 @@ namespace LidarController.LidarTypes3D
                     {
                         while (true)
                         {
-                            byte[] b = difoPclient.Receive(ref difoPsendEndPoint);
-                            if (difoPsendEndPoint.Address.ToString() != _targetIp)
+                            byte[] b = difopClient.Receive(ref difopSendEndPoint);
+                            if (difopSendEndPoint.Address.ToString() != _targetIp)
                             {
                                 Console.WriteLine("Wrong IP! Trying agian...");
                                 continue;
                             }
-                            Console.WriteLine(string.Format("Received DIFOP from {0} on port {1}", difoPsendEndPoint.Address, difoPsendEndPoint.Port));
+                            Console.WriteLine(string.Format("Received DIFOP from {0} on port {1}", difopSendEndPoint.Address, difopSendEndPoint.Port));
                             _motSpd = b[8] * 256 + (b[9]);
 
                             if (_motSpd < 10)

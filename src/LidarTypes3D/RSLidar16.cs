@@ -107,7 +107,7 @@ namespace LidarController.LidarTypes3D
 
 
 
-            float th_ = 0;
+            float azimuthStep = 0;
             while (true)
             {
                 parseConfig p;
@@ -128,12 +128,12 @@ namespace LidarController.LidarTypes3D
                     p.idx += 2;
                     a.azimuth = (p.pck[p.idx] * 256 + p.pck[p.idx + 1]) * 0.01f;
                     // Peeks at the next block's azimuth to get the step between blocks. For the
-                    // last block, idx is 1144 and 1244 fails the check, so th_ keeps the step from
-                    // the previous block.
+                    // last block, idx is 1144 and 1244 fails the check, so azimuthStep keeps the
+                    // step from the previous block.
                     if (p.idx + 100 < 1242)
                     {
                         float th = (p.pck[p.idx + 100] * 256 + p.pck[p.idx + 100 + 1]) * 0.01f;
-                        th_ = thDiff(th, a.azimuth);
+                        azimuthStep = thDiff(th, a.azimuth);
                     }
                     p.idx += 2;
                     // The first 16 channels use the block's own azimuth.
@@ -142,7 +142,7 @@ namespace LidarController.LidarTypes3D
 
                     // The second 16 channels are placed half a step later and wrapped. For
                     // example, 359.9 plus 0.2 gives 360.1, which becomes 0.1.
-                    a.azimuth += th_ / 2;
+                    a.azimuth += azimuthStep / 2;
                     if (a.azimuth > 360) a.azimuth -= 360;
                     sortFrame(ref t, ref p, ref a);
                     parseFrame(ref p, ref a);
@@ -167,19 +167,19 @@ namespace LidarController.LidarTypes3D
         }
         /// <summary>
         /// Estimates when the scan containing this azimuth began. With scanInterval 100, azimuth
-        /// 180 and pTime 5050, bl is 5000. Points within ±20 of ticLast go to lastFrame. Otherwise
-        /// they go to newFrame, and ticNew moves to bl.
+        /// 180 and pTime 5050, tic is 5000. Points within ±20 of ticLast go to lastFrame. Otherwise
+        /// they go to newFrame, and ticNew moves to tic.
         /// </summary>
         private void sortFrame(ref frameConfig b, ref parseConfig p, ref azConfig a)
         {
             
-            long bl = p.pTime - (long)(a.azimuth / 360 * scanInterval);
-            if (b.ticLast - 20 < bl && bl < b.ticLast + 20)
+            long tic = p.pTime - (long)(a.azimuth / 360 * scanInterval);
+            if (b.ticLast - 20 < tic && tic < b.ticLast + 20)
                 a.target = b.lastFrame;
             else
             {
                 a.target = b.newFrame;
-                b.ticNew = bl;
+                b.ticNew = tic;
             }
         }
         private static void parseFrame(ref parseConfig b, ref azConfig a)
