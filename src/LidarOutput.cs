@@ -67,7 +67,7 @@ namespace LidarController
                 }
             }
         }
-        private static LidarPoint2D funRawLidar(BinaryReader br)
+        private static LidarPoint2D funLidarPoint2D(BinaryReader br)
         {
             var obj = new LidarPoint2D();
             obj.th = br.ReadSingle();
@@ -88,7 +88,7 @@ namespace LidarController
                 {
                     var s = br.ReadInt32();
                     if (s != 0)
-                        obj.points[i] = funRawLidar(br);
+                        obj.points[i] = funLidarPoint2D(br);
                 }
             }
 
