@@ -76,7 +76,7 @@ namespace LidarController.LidarTypes
                         tick =DateTime.Now.Ticks;
                     }
                     frame++;
-                    cachedLidar=ps.Where(p=>p.th>=angleStart&&p.th<=angleEnd).ToArray();
+                    cachedLidar=ps.Where(inMask).ToArray();
                     this.output();
                 }
             }
